@@ -102,7 +102,7 @@ internal sealed class BarreFavoris : Control
             // The task runs off the UI thread, so the repaint is posted back. Without a handle
             // there is nothing to post to.
             if (IsHandleCreated)
-                BeginInvoke(Invalidate);
+                BeginInvoke(new Action(Invalidate));
         });
         return null;
     }

@@ -79,7 +79,7 @@ sealed class Bouton : Control
             // Pulse alpha is 130 ± 120, so 10 to 250, with a period of about 2π × 160 ≈ 1005 ms.
             // The halo uses a third of it (3 to 83). The pulse only moves when something else
             // repaints, because Clignote does not invalidate.
-            int alpha = Clignote ? (int)(130 + 120 * Math.Sin(Environment.TickCount64 / 160.0)) : 255;
+            int alpha = Clignote ? (int)(130 + 120 * Math.Sin(Environment.TickCount / 160.0)) : 255;
             int d = DA.S(this, 5);
             using (SolidBrush h = new(Color.FromArgb(alpha / 3, DA.Braise)))
             using (SolidBrush b = new(Color.FromArgb(Math.Clamp(alpha, 0, 255), DA.Braise)))
@@ -96,7 +96,7 @@ sealed class Champ : Panel
 
     public Champ()
     {
-        Saisie = new TextBox { BorderStyle = BorderStyle.None, BackColor = DA.Nuit, ForeColor = DA.Brume, PlaceholderText = "Rechercher sur le web ou saisir une adresse", AccessibleName = "Barre d'adresse" };
+        Saisie = new TextBox { BorderStyle = BorderStyle.None, BackColor = DA.Nuit, ForeColor = DA.Brume, AccessibleName = "Barre d'adresse" };
         Etoile = new Bouton("\uE734", "Ajouter à l'accueil") { BackColor = DA.Nuit, Visible = false };
         DoubleBuffered = true;
         BackColor = DA.Fond;

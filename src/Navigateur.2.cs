@@ -418,7 +418,6 @@ internal sealed partial class Navigateur : Form
             BackColor = DA.Fond, ForeColor = DA.Brume, Font = bandeau.Font,
             MaxLength = 40,
             AccessibleName = "Nom du groupe",
-            PlaceholderText = "Nom du groupe",
         };
         // The edit box is at least 160 wide even over a narrow chip.
         t.SetBounds(le.X, le.Y, Math.Max(le.Width, DA.S(this, 160)), le.Height);

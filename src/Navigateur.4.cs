@@ -72,9 +72,9 @@ sealed partial class Navigateur : Form
             MontrerBloqueur();
             List<Ligne> lignes =
             [
-                Ligne.Interrupteur("", "Bloqueur de pubs", Reglages.Bloqueur, () => Modifier(() => Reglages.Bloqueur = !Reglages.Bloqueur), "Le bloqueur est partagé par les sites : composants au grand format, bandeaux, liens publicitaires, visualisation de pub YouTube coupée, fenêtres-pubs, popunders"),
-                Ligne.Interrupteur("", "Retirer les pubs de YouTube", Reglages.BloqueurYoutube, () => Modifier(() => Reglages.BloqueurYoutube = !Reglages.BloqueurYoutube), "Publicités des vidéos, bannières d'accueil, pubs de la recherche et des playlists"),
-                Ligne.Interrupteur("", "Bloqueur de traqueurs (CNAMTS)", Reglages.BloqueurTraqueurs, () => Modifier(() => Reglages.BloqueurTraqueurs = !Reglages.BloqueurTraqueurs), "Classification CNAMTS de la CNIL : pixels espions, scripts de suivi, sites privés, mouchards Microsoft. Complète le niveau de protection"),
+                Ligne.Commutateur("", "Bloqueur de pubs", Reglages.Bloqueur, () => Modifier(() => Reglages.Bloqueur = !Reglages.Bloqueur), "Le bloqueur est partagé par les sites : composants au grand format, bandeaux, liens publicitaires, visualisation de pub YouTube coupée, fenêtres-pubs, popunders"),
+                Ligne.Commutateur("", "Retirer les pubs de YouTube", Reglages.BloqueurYoutube, () => Modifier(() => Reglages.BloqueurYoutube = !Reglages.BloqueurYoutube), "Publicités des vidéos, bannières d'accueil, pubs de la recherche et des playlists"),
+                Ligne.Commutateur("", "Bloqueur de traqueurs (CNAMTS)", Reglages.BloqueurTraqueurs, () => Modifier(() => Reglages.BloqueurTraqueurs = !Reglages.BloqueurTraqueurs), "Classification CNAMTS de la CNIL : pixels espions, scripts de suivi, sites privés, mouchards Microsoft. Complète le niveau de protection"),
                 Ligne.Bascule(PubsPermises(o?.Url ?? "") ? "" : "", "Autoriser les pubs sur ce site", !PubsPermises(o?.Url ?? ""), () =>
                 {
                     // Nothing happens when SiteDe returns null for the tab's address.
@@ -82,14 +82,14 @@ sealed partial class Navigateur : Form
                     {
                         var url = o!.Url;   // l'onglet est capturé : la confirmation perd Actif
                         if (PubsPermises(url))
-                            Modifier(() => Reglages.SitesSansPub.Remove(RetirerWww(s)), () => o.Vue?.Reload());
+                            Modifier(() => Reglages.PubsPermises.Remove(RetirerWww(s)), () => o.Vue?.Reload());
                         else ConfirmerBascule("Les annonces publicitaires et les traceurs de ce site peuvent revenir.",
-                                              () => Modifier(() => { if (!Reglages.SitesSansPub.Contains(s)) Reglages.SitesSansPub.Add(s); }, () => o.Vue?.Reload()));
+                                              () => Modifier(() => { if (!Reglages.PubsPermises.Contains(s)) Reglages.PubsPermises.Add(s); }, () => o.Vue?.Reload()));
                     }
                 }, "Coupe le bloqueur sur le site en cours", AlignementTexte.Gauche),
-                Ligne.Titre("Listes de filtres"),
-                Ligne.Interrupteur("", "Liste GARVADEX", !Reglages.ListeBloqueurGarvadexDesactivee, () => { var coupee = !Reglages.ListeBloqueurGarvadexDesactivee; Modifier(() => Reglages.ListeBloqueurGarvadexDesactivee = coupee, () => o?.Vue?.Reload()); }, "Listes maison, relevées par GARVADEX chaque nuit. Décocher coupe les deux listes d'un coup"),
-                ..ListesBloqueur.Catalogue.Select(l => Ligne.Interrupteur("", l.Nom, ListesBloqueur.Active(Reglages, l.Cle),
+                Ligne.Intertitre("Listes de filtres"),
+                Ligne.Commutateur("", "Liste GARVADEX", !Reglages.ListeBloqueurGarvadexDesactivee, () => { var coupee = !Reglages.ListeBloqueurGarvadexDesactivee; Modifier(() => Reglages.ListeBloqueurGarvadexDesactivee = coupee, () => o?.Vue?.Reload()); }, "Listes maison, relevées par GARVADEX chaque nuit. Décocher coupe les deux listes d'un coup"),
+                ..ListesBloqueur.Catalogue.Select(l => Ligne.Commutateur("", l.Nom, ListesBloqueur.Active(Reglages, l.Cle),
                     () => Modifier(() => { if (ListesBloqueur.Active(Reglages, l.Cle)) Reglages.ListesPubsDesactivees.Add(l.Cle); else Reglages.ListesPubsDesactivees.Remove(l.Cle); }, () => o?.Vue?.Reload()), l.Proprietaire + " · " + l.Schema)),
                 new PiedVolet("Les listes se rafraîchissent chaque nuit et à l'ouverture du navigateur. Chacune libre et gratuite : EasyList, EasyPrivacy, Fanboy et OISD franchissent GARVADEX sans compte."),
             ];
@@ -203,7 +203,7 @@ sealed partial class Navigateur : Form
     }
 
     // Agrandie, la fenêtre déborde de l'écran de l'épaisseur de son cadre, mesurée au DPI du moniteur.
-    int EpaisseurCadre() => GetSystemMetricsForDpi(33, (uint)DeviceDpi) + GetSystemMetricsForDpi(92, (uint)DeviceDpi);
+    int EpaisseurCadre() => GetSystemMetricsForDpi(33, (uint)DA.Dpi) + GetSystemMetricsForDpi(92, (uint)DA.Dpi);
 
     protected override void WndProc(ref Message m)
     {
@@ -220,7 +220,7 @@ sealed partial class Navigateur : Form
             // Returning 0 makes Windows use the rectangle exactly as written.
             retenu.H = demande.H + (IsZoomed(Handle) ? EpaisseurCadre() : 0);
             Marshal.StructureToPtr(retenu, m.LParam, false);
-            m.Result = 0;
+            m.Result = IntPtr.Zero;
             return;
         }
         if (m.Msg == 0x0046 && FormBorderStyle != FormBorderStyle.None && IsZoomed(Handle) && !IsIconic(Handle))
@@ -353,8 +353,6 @@ sealed partial class Navigateur : Form
         // The engine without GPU uses its own SansGPU data folder, separate from the main one.
         return await CoreWebView2Environment.CreateAsync(null, sansGpu ? Path.Combine(Parametres.Dossier, "SansGPU") : Parametres.Dossier, options);
     }
-
-    protected override void OnDpiChanged(DpiChangedEventArgs e) { base.OnDpiChanged(e); Echelle(); }
 
     void Echelle()
     {

@@ -111,10 +111,10 @@ sealed partial class Navigateur : Form
         // accelerator event. A second report of the same combination within 10 ms counts as
         // handled and does not run again. Only handled keys are recorded, so unhandled keys never
         // go through this filter.
-        if (touches == dernierRaccourci && Environment.TickCount64 - dernierRaccourciA < 10L) return true;
+        if (touches == dernierRaccourci && Environment.TickCount - dernierRaccourciA < 10L) return true;
         if (!RaccourciFenetre(touches)) return false;
         dernierRaccourci = touches;
-        dernierRaccourciA = Environment.TickCount64;
+        dernierRaccourciA = Environment.TickCount;
         return true;
     }
 
@@ -257,7 +257,7 @@ sealed partial class Navigateur : Form
             .Select(p => p.ProcessId);
     }
 
-    private IEnumerable<(string, string, string, string)> Panneaux()
+    private IEnumerable<(string cle, string titre, string url, string glyphe)> Panneaux()
     {
         return Services.Concat(OutilsGarvadex
             .Where(t => Reglages.OutilsLateraux.Contains(t.Item2))
@@ -406,6 +406,7 @@ sealed partial class Navigateur : Form
     private static void NouvelleFenetre(bool prive, string? adresse = null, Point? position = null)
     {
         ProcessStartInfo infos = new(Environment.ProcessPath!) { UseShellExecute = false };
+        if (Type.GetType("Mono.Runtime") != null) infos.ArgumentList.Add(Installation.Exe);   // sous Mono, ProcessPath est le moteur, pas le programme
         infos.ArgumentList.Add(prive ? "--prive" : "--nouvelle-fenetre");
         if (!Installation.EstInstallee)
             infos.ArgumentList.Add("--portable");

@@ -36,7 +36,7 @@ internal sealed partial class Navigateur : Form
 
 	private static readonly string DossierFichiers = Path.Combine(Parametres.Dossier, "fichiers");
 
-	private static readonly (string, string, string, string)[] Services =
+	private static readonly (string cle, string titre, string url, string glyphe)[] Services =
 	{
 		("cloud", "GARVADEX CLOUD", "https://studio.example/mes-sons", "\uE753"),
 		("messages", "Messages GARVADEX", "https://studio.example/messages", "\uE8BD"),

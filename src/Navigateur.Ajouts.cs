@@ -32,7 +32,7 @@ sealed partial class Navigateur : Form
     private string? jetonCompte;
     private DateTime synchroVue;
     private DateTime? synchroAEnvoyer;
-    private const string ApiProfil = "https://magasin.example/api/navigateur/profil";
+    private string ApiProfil => Reglages.Serveur + "/api/navigateur/profil";
     private Colonne? colonne;
     private Fantome? fantome;
     private bool googleConnecte;
@@ -172,7 +172,7 @@ sealed partial class Navigateur : Form
             if (tirage < 0) return;
             tirage = -1;
             // The width is stored in 96-DPI units. For example, 690 px at 144 DPI is saved as 460.
-            Reglages.PanneauLargeur = (int)Math.Round(panneau.Width * 96d / DeviceDpi);
+            Reglages.PanneauLargeur = (int)Math.Round(panneau.Width * 96d / DA.Dpi);
             Reglages.Enregistrer();
         };
         panneau.Controls.Add(poignet);

@@ -166,7 +166,7 @@ sealed partial class Navigateur : Form
         foreach (Bouton b in boutonsDePanneau) b.Temoin = (string)b.Tag! == id;
         Animer();
         if (id == null) return;
-        (string trouve, string titre, string url, string _) = Panneaux().FirstOrDefault(s => s.id == id);
+        (string trouve, string titre, string url, string _) = Panneaux().FirstOrDefault(s => s.cle == id);
         // An unknown id leaves no panel open.
         if (trouve == null) { panneauOuvert = null; return; }
         titreDePanneau.Text = titre;

@@ -1,0 +1,131 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using Garvadex;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Garvadex.Tests;
+
+/// <summary>
+/// Runs the program as Program joins it, on one UI thread for the whole run (WinForms under Mono
+/// wants one), with a data folder of its own.
+/// </summary>
+static class Essai
+{
+    static readonly BlockingCollection<Action> travaux = new();
+
+    /// <summary>One data folder for the run: Navigateur and Historique read it once, in static fields.</summary>
+    public static readonly string Dossier = Path.Combine(Path.GetTempPath(), "garvadex-tests-" + Guid.NewGuid().ToString("N"));
+
+    static Essai()
+    {
+        Parametres.Dossier = Dossier;
+        var fil = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var travail in travaux.GetConsumingEnumerable()) travail();
+        }) { IsBackground = true };
+        fil.SetApartmentState(ApartmentState.STA);
+        fil.Start();
+    }
+
+    /// <summary>Runs a test body on the UI thread and rethrows what it threw.</summary>
+    public static void Sur(Action corps)
+    {
+        Exception? erreur = null;
+        using var fini = new ManualResetEventSlim();
+        travaux.Add(() => { try { corps(); } catch (Exception e) { erreur = e; } finally { fini.Set(); } });
+        fini.Wait();
+        if (erreur != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(erreur).Throw();
+    }
+
+    /// <summary>Pumps messages until the condition holds or the time is up; says whether it held.</summary>
+    public static bool Attendre(Func<bool> condition, int ms = 5000)
+    {
+        var fin = DateTime.Now.AddMilliseconds(ms);
+        while (true)
+        {
+            Application.DoEvents();
+            if (condition()) return true;
+            if (DateTime.Now > fin) return false;
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>Lets pending messages and timers run for a while.</summary>
+    public static void Pomper(int ms) => Attendre(() => false, ms);
+
+    /// <summary>Opens a window as Program does, with fresh settings unless told otherwise, and waits for its first tab.</summary>
+    public static Navigateur Ouvrir(string[]? adresses = null, bool garderReglages = false, bool prive = false, bool secondaire = false)
+    {
+        if (!garderReglages) File.Delete(Path.Combine(Dossier, "parametres.json"));
+        var nav = new Navigateur(adresses ?? []) { Prive = prive, Secondaire = secondaire || prive };
+        nav.Show();
+        Assert.True(Attendre(() => nav.Actif?.Vue?.CoreWebView2 != null && nav.Actif.Charge == false), $"the first tab did not load: {nav.Actif?.Url} vue {nav.Actif?.Vue?.CoreWebView2 != null} charge {nav.Actif?.Charge}");
+        return nav;
+    }
+
+    public static void Fermer(Form f)
+    {
+        if (!f.IsDisposed) f.Close();
+        Pomper(50);
+    }
+
+    /// <summary>Writes a file: page and gives its address.</summary>
+    public static string Page(string nom, string html)
+    {
+        var chemin = Path.Combine(Dossier, "pages", nom);
+        Directory.CreateDirectory(Path.GetDirectoryName(chemin)!);
+        File.WriteAllText(chemin, html);
+        return new Uri(chemin).AbsoluteUri;
+    }
+
+    /// <summary>Raises a key-down on a control, as the keyboard would.</summary>
+    public static KeyEventArgs Touche(Control c, Keys touches)
+    {
+        var e = new KeyEventArgs(touches);
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [e]);
+        return e;
+    }
+
+    /// <summary>The lines of the open Volet, or null when none is open.</summary>
+    public static List<Ligne>? LignesDuVolet()
+    {
+        var panneau = Lire<Form?>(typeof(Volet), "ouvert");
+        return panneau is { IsDisposed: false, Visible: true } ? Lire<List<Ligne>>(panneau, "lignes") : null;
+    }
+
+    /// <summary>Clicks the open Volet's line with that title, as the mouse does.</summary>
+    public static void Cliquer(string titre)
+    {
+        var panneau = Lire<Form>(typeof(Volet), "ouvert");
+        Appeler(panneau, "Cliquer", Lire<List<Ligne>>(panneau, "lignes").First(l => l.Titre == titre));
+    }
+
+    const BindingFlags Tout = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    /// <summary>Reads a private field or property.</summary>
+    public static T Lire<T>(object o, string nom)
+    {
+        var t = o as Type ?? o.GetType();
+        var cible = o is Type ? null : o;
+        var champ = t.GetField(nom, Tout);
+        return (T)(champ != null ? champ.GetValue(cible) : t.GetProperty(nom, Tout)!.GetValue(cible))!;
+    }
+
+    /// <summary>Calls a private method (the first of that name whose parameter count fits) and gives its result.</summary>
+    public static object? Appeler(object o, string nom, params object?[] args)
+    {
+        var t = o as Type ?? o.GetType();
+        var m = t.GetMethods(Tout).First(x => x.Name == nom && x.GetParameters().Length == args.Length);
+        return m.Invoke(o is Type ? null : o, args);
+    }
+
+    /// <summary>Calls a private method that returns a Task and pumps until it ends.</summary>
+    public static void Attendre(object o, string nom, params object?[] args)
+    {
+        var tache = (Task)Appeler(o, nom, args)!;
+        Assert.True(Attendre(() => tache.IsCompleted, 10000), nom + " did not end");
+        tache.GetAwaiter().GetResult();
+    }
+}
