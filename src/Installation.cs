@@ -1,3 +1,6 @@
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+
 namespace Garvadex;
 
 /// <summary>Où le programme est, sa version, son icône, et ses mises à jour.</summary>
@@ -16,7 +19,36 @@ internal static class Installation
 
     public static Icon Icone(int taille) => new(CheminIcone, taille, taille);
 
-    public static void IconeDeBarreDesTaches(IntPtr hwnd) { }
+    [DllImport("user32.dll", EntryPoint = "SendMessageW")]
+    static extern IntPtr SendMessage(IntPtr fenetre, int message, IntPtr w, IntPtr l);
 
-    public static Task<string?> MettreAJour() => throw new NotSupportedException("Mises à jour : pas encore branchées.");
+    // Gardées en vie : la fenêtre ne copie pas les icônes qu'on lui donne.
+    static Icon? grande, petite;
+
+    /// <summary>WM_SETICON : la grande icône pour la barre des tâches et Alt+Tab, la petite pour la fenêtre.</summary>
+    public static void IconeDeBarreDesTaches(IntPtr hwnd)
+    {
+        grande ??= Icone(32);
+        petite ??= Icone(16);
+        SendMessage(hwnd, 0x80, (IntPtr)1, grande.Handle);
+        SendMessage(hwnd, 0x80, IntPtr.Zero, petite.Handle);
+    }
+
+    /// <summary>
+    /// Demande au serveur la dernière version ; plus récente, son paquet est téléchargé dans le
+    /// dossier des données et sa version rendue, sinon null. Un échec lève une exception.
+    /// </summary>
+    public static async Task<string?> MettreAJour()
+    {
+        var serveur = new Uri(Parametres.Lire().Serveur.TrimEnd('/') + "/");
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        var reponse = JsonNode.Parse(await http.GetStringAsync(new Uri(serveur, "api/navigateur/version")))!;
+        var version = (string)reponse["version"]!;
+        if (System.Version.Parse(version) <= System.Version.Parse(Version)) return null;
+        var paquet = new Uri(serveur, (string)reponse["paquet"]!);
+        var fichier = Path.Combine(Parametres.Dossier, "mise-a-jour", Path.GetFileName(paquet.LocalPath));
+        Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
+        File.WriteAllBytes(fichier, await http.GetByteArrayAsync(paquet));
+        return version;
+    }
 }

@@ -26,4 +26,7 @@ uint32_t GetWindowThreadProcessId(intptr_t h, int32_t *processus)
     return 0;
 }
 
+/* WM_SETICON and the like: nothing receives them here. */
+intptr_t SendMessageW(intptr_t h, uint32_t message, intptr_t w, intptr_t l) { return 0; }
+
 int32_t DwmSetWindowAttribute(intptr_t h, uint32_t attribut, const void *valeur, uint32_t taille) { return 0; }

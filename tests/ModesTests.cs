@@ -1,0 +1,273 @@
+using System.Net;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Garvadex;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace Garvadex.Tests;
+
+/// <summary>The window's modes, pop-ups, side panels, shortcuts and updates (issue 12).</summary>
+public class ModesTests
+{
+    static bool Clavier(Control c, Keys touches)
+    {
+        var m = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        return (bool)m.Invoke(c, [new Message(), touches])!;
+    }
+
+    static string Bulle(Navigateur nav) => Essai.Lire<string>(Essai.Lire<Bulle>(nav, "bulle"), "texte");
+
+    [Fact]
+    public void LaFenetreGardeSaPlaceSaTailleEtSonEtatAgrandi() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        nav.Bounds = new Rectangle(40, 30, 900, 600);
+        Essai.Fermer(nav);
+        nav = Essai.Ouvrir(garderReglages: true);
+        Assert.Equal(new Rectangle(40, 30, 900, 600), nav.Bounds);
+        Essai.Fermer(nav);
+        // Without a window manager Xvfb never maximises a window, so the saved state is written by hand.
+        var r = Parametres.Lire();
+        r.Agrandie = true;
+        r.Enregistrer();
+        using (var agrandie = new Navigateur([])) Assert.Equal(FormWindowState.Maximized, agrandie.WindowState);
+        // A place off every screen is not restored: the window opens centred.
+        r.Fenetre = [-9000, -9000, 900, 600];
+        r.Agrandie = false;
+        r.Enregistrer();
+        nav = Essai.Ouvrir(garderReglages: true);
+        try { Assert.Equal(FormStartPosition.CenterScreen, nav.StartPosition); }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void PleinEcranParF11EtParLaPage() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            Assert.True(Clavier(nav, Keys.F11));
+            Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
+            Assert.True(Clavier(nav, Keys.Escape));
+            Assert.Equal(FormBorderStyle.Sizable, nav.FormBorderStyle);
+            var c = nav.Actif!.Vue!.CoreWebView2;
+            c.PleinEcran(true);
+            Assert.True(Essai.Attendre(() => nav.FormBorderStyle == FormBorderStyle.None));
+            // Escape leaves only F11's full screen, not the page's.
+            Clavier(nav, Keys.Escape);
+            Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
+            c.PleinEcran(false);
+            Assert.True(Essai.Attendre(() => nav.FormBorderStyle == FormBorderStyle.Sizable));
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void UnePageOuvreUneFenetreOuUnOngletEtSeFerme() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            var page = Essai.Page("surgie.html", "<title>Surgie</title>");
+            var o = nav.Actif!;
+            o.Groupe = new Groupe { Nom = "g" };
+            o.Vue!.CoreWebView2.OuvrirFenetre(page, new CoreWebView2WindowFeatures(400, 300));
+            Assert.True(Essai.Attendre(() => nav.OwnedForms.Any(f => f.Text == "Surgie")));
+            Assert.Single(nav.Onglets);
+            nav.OwnedForms.First(f => f.Text == "Surgie").Controls.OfType<WebView2>().Single().CoreWebView2.DemanderFermeture();
+            Assert.True(Essai.Attendre(() => !nav.OwnedForms.Any(f => f.Text == "Surgie" && f.Visible)));
+            // Without a size, a tab right after, in the same group.
+            o.Vue.CoreWebView2.OuvrirFenetre(page, new CoreWebView2WindowFeatures());
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Titre == "Surgie"));
+            Assert.Same(o.Groupe, nav.Onglets[1].Groupe);
+            nav.Onglets[1].Vue!.CoreWebView2.DemanderFermeture();
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 1));
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void SansAccelerationUnOngletPasseSurSonMoteurAvecSesCookies() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            var o = nav.Actif!;
+            var cookie = (CoreWebView2Cookie)Activator.CreateInstance(typeof(CoreWebView2Cookie), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, ["session", "42", "gpu.test", "/"], null)!;
+            o.Vue!.CoreWebView2.CookieManager.AddOrUpdateCookie(cookie);
+            o.Vue.CoreWebView2.Navigate("https://gpu.test/");
+            Assert.True(Essai.Attendre(() => o.Url == "https://gpu.test/" && !o.Charge));
+            Essai.Attendre(nav, "BasculerGpu", o);
+            Assert.True(Essai.Attendre(() => o.Vue?.CoreWebView2 != null));
+            var c = o.Vue!.CoreWebView2;
+            Assert.True(o.SansGpu);
+            Assert.EndsWith("SansGPU", c.Environment.UserDataFolder);
+            Assert.Contains("--disable-gpu", c.Environment.Options.AdditionalBrowserArguments);
+            Assert.True(Essai.Attendre(() => c.CookieManager.GetCookiesAsync("https://gpu.test/").Result.Any(k => k.Name == "session")));
+            Essai.Attendre(nav, "BasculerGpu", o);
+            Assert.True(Essai.Attendre(() => o.Vue?.CoreWebView2 != null));
+            Assert.False(o.SansGpu);
+            Assert.Same(Essai.Lire<CoreWebView2Environment>(nav, "env"), o.Vue!.CoreWebView2.Environment);
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LImageDansLImageEstRefuseeSansMoteurDeScript() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            Assert.True(Clavier(nav, Keys.Alt | Keys.P));
+            Assert.True(Essai.Attendre(() => Bulle(nav) == "Cette vidéo refuse l'image dans l'image."));
+            Assert.False(Essai.Lire<Bouton>(nav, "boutonPip").Temoin);
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesPanneauxLaterauxSOuvrentSeChangentSElargissentEtPassentEnOnglet() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            var boutons = Essai.Lire<List<Bouton>>(nav, "boutonsDePanneau");
+            var panneau = Essai.Lire<Panel>(nav, "panneau");
+            Essai.Appeler(boutons[0], "OnClick", EventArgs.Empty);
+            Assert.True(Essai.Attendre(() => panneau.Width == DA.S(nav, 460)));
+            Assert.Equal("cloud", Essai.Lire<string>(nav, "panneauOuvert"));
+            Essai.Appeler(boutons[1], "OnClick", EventArgs.Empty);
+            var vues = Essai.Lire<Dictionary<string, WebView2>>(nav, "vuesDePanneau");
+            Assert.True(Essai.Attendre(() => vues.TryGetValue("messages", out var v) && v.Visible && !vues["cloud"].Visible));
+            // Dragging the edge widens the panel and keeps the width.
+            var poignet = panneau.Controls.OfType<Panel>().Single(p => p.Cursor == Cursors.SizeWE);
+            Essai.Appeler(poignet, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 5, 0));
+            Essai.Appeler(poignet, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 102, 5, 0));
+            Essai.Appeler(poignet, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 102, 5, 0));
+            Assert.Equal(560, nav.Reglages.PanneauLargeur);
+            Assert.Equal(560, Parametres.Lire().PanneauLargeur);
+            Essai.Appeler(Essai.Lire<Bouton>(nav, "ouvrirEnOnglet"), "OnClick", EventArgs.Empty);
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Url.StartsWith("https://studio.example/messages")));
+            Assert.True(Essai.Attendre(() => panneau.Width == 0));
+            Essai.Appeler(boutons[0], "OnClick", EventArgs.Empty);
+            Essai.Appeler(Essai.Lire<Bouton>(nav, "fermerPanneau"), "OnClick", EventArgs.Empty);
+            Assert.Null(Essai.Lire<string>(nav, "panneauOuvert"));
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesRaccourcisAgissentDansLaFenetreEtDansLaPage() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            var vue = nav.Actif!.Vue!;
+            Assert.True(Clavier(nav, Keys.Control | Keys.T));
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Actif == nav.Onglets[1]));
+            Assert.True(Clavier(nav, Keys.Control | Keys.D1));
+            Assert.Same(nav.Onglets[0], nav.Actif);
+            Assert.True(Clavier(nav, Keys.Control | Keys.Shift | Keys.PageDown));
+            Assert.Same(nav.Onglets[1], nav.Actif);
+            Assert.True(Clavier(nav, Keys.Control | Keys.J));
+            Assert.True(Essai.Attendre(() => nav.Actif!.Url.StartsWith("https://accueil.garvadex/telechargements.html")));
+            Assert.True(Clavier(nav, Keys.Control | Keys.W));
+            Assert.Equal(2, nav.Onglets.Count);
+            // Inside the page's view: F11 through the view's accelerator, Ctrl+H up to the window.
+            Assert.True(Clavier(nav.Actif!.Vue!, Keys.F11));
+            Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
+            Assert.True(Clavier(nav.Actif!.Vue!, Keys.F11));
+            Assert.True(Clavier(nav.Actif!.Vue!, Keys.Control | Keys.H));
+            Assert.True(Essai.Attendre(() => nav.Actif!.Url.StartsWith("https://accueil.garvadex/historique.html")));
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    /// <summary>A loopback update server: /api/navigateur/version gives the version, /paquet.zip the package.</summary>
+    static HttpListener Serveur(string version, out string adresse)
+    {
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        adresse = $"http://127.0.0.1:{port}";
+        var http = new HttpListener();
+        http.Prefixes.Add(adresse + "/");
+        http.Start();
+        Task.Run(() =>
+        {
+            while (http.IsListening)
+            {
+                try
+                {
+                    var ctx = http.GetContext();
+                    var corps = System.Text.Encoding.UTF8.GetBytes(ctx.Request.Url!.AbsolutePath == "/paquet.zip" ? "PK paquet"
+                        : new JsonObject { ["version"] = version, ["paquet"] = "/paquet.zip" }.ToJsonString());
+                    ctx.Response.OutputStream.Write(corps, 0, corps.Length);
+                    ctx.Response.Close();
+                }
+                catch { }
+            }
+        });
+        return http;
+    }
+
+    [Fact]
+    public void LaMiseAJourTelechargeUnPaquetPlusRecentSeulement() => Essai.Sur(() =>
+    {
+        var reglages = new Parametres();
+        using (var http = Serveur("99.0.0", out var adresse))
+        {
+            reglages.Serveur = adresse;
+            reglages.Enregistrer();
+            var tache = Installation.MettreAJour();
+            Assert.True(Essai.Attendre(() => tache.IsCompleted, 10000));
+            Assert.Equal("99.0.0", tache.Result);
+            Assert.Equal("PK paquet", File.ReadAllText(Path.Combine(Essai.Dossier, "mise-a-jour", "paquet.zip")));
+        }
+        using (var http = Serveur(Installation.Version, out var adresse))
+        {
+            reglages.Serveur = adresse;
+            reglages.Enregistrer();
+            var tache = Installation.MettreAJour();
+            Assert.True(Essai.Attendre(() => tache.IsCompleted, 10000));
+            Assert.Null(tache.Result);
+        }
+        // The server is gone: the check fails, with an exception.
+        var echec = Installation.MettreAJour();
+        Assert.True(Essai.Attendre(() => echec.IsCompleted, 10000));
+        Assert.True(echec.IsFaulted);
+        File.Delete(Path.Combine(Essai.Dossier, "parametres.json"));
+    });
+
+    [Fact]
+    public void UneCopieInstalleeCherchePuisPrepareSaMiseAJour()
+    {
+        // A copy runs installed when it runs from LocalApplicationData/Programs/GARVADEX (XDG_DATA_HOME under Mono).
+        var xdg = Path.Combine(Essai.Dossier, "xdg");
+        var programme = Path.Combine(xdg, "Programs", "GARVADEX");
+        Directory.CreateDirectory(programme);
+        var source = Path.GetDirectoryName(typeof(Navigateur).Assembly.Location)!;
+        foreach (var f in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var cible = Path.Combine(programme, f.Substring(source.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(cible)!);
+            File.Copy(f, cible, true);
+        }
+        using var http = Serveur("99.0.0", out var adresse);
+        Directory.CreateDirectory(Path.Combine(xdg, "GARVADEX"));
+        File.WriteAllText(Path.Combine(xdg, "GARVADEX", "parametres.json"), new JsonObject { ["Serveur"] = adresse }.ToJsonString());
+        var infos = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(programme, "Garvadex.exe") + "\"") { UseShellExecute = false };
+        infos.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
+        using var p = System.Diagnostics.Process.Start(infos)!;
+        try
+        {
+            var paquet = Path.Combine(xdg, "GARVADEX", "mise-a-jour", "paquet.zip");
+            var fin = DateTime.Now.AddSeconds(20);
+            while (!File.Exists(paquet) && DateTime.Now < fin) Thread.Sleep(100);
+            Assert.True(File.Exists(paquet));
+        }
+        finally { p.Kill(); }
+    }
+}
