@@ -229,7 +229,8 @@ public class CoreWebView2
             string? defi = (code == 401 || code == 407) && rep.Headers.TryGetValues(code == 401 ? "WWW-Authenticate" : "Proxy-Authenticate", out var v) ? string.Join(", ", v) : null;
             if (auth && defi != null && Regex.IsMatch(defi, @"\bBasic\b", RegexOptions.IgnoreCase) && essais.Add(code))
             {
-                var a = new CoreWebView2BasicAuthenticationRequestedEventArgs(u.AbsoluteUri, defi);
+                // A proxy's challenge names the proxy, as WebView2 does, not the page.
+                var a = new CoreWebView2BasicAuthenticationRequestedEventArgs(code == 407 && Environment.Proxy != null ? Environment.Proxy.Address.AbsoluteUri : u.AbsoluteUri, defi);
                 Lever(BasicAuthenticationRequested, a);
                 await a.Attendre();
                 jeton.ThrowIfCancellationRequested();
