@@ -16,12 +16,18 @@ internal static class Program
             && p["--position=".Length..].Split(',') is [var x, var y] && int.TryParse(x, out int px) && int.TryParse(y, out int py))
             position = new Point(px, py);
         string[] adresses = args.Where(a => !a.StartsWith("--")).ToArray();
+        // A plain start while another Garvadex runs on the same data folder gives it the addresses
+        // (none: it opens a new tab) and ends here.
+        if (!prive && !nouvelle && Instance.Autres().Any(pid => Instance.Envoyer(pid, string.Join("\n", adresses)))) return;
 
         Application.ThreadException += (_, e) => Noter(e.Exception);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         var nav = new Navigateur(adresses) { Prive = prive, Secondaire = prive || nouvelle };
         if (position is { } ou) { nav.StartPosition = FormStartPosition.Manual; nav.Location = ou; }
+        // A private window takes no addresses from elsewhere: they belong in a window that keeps them.
+        // Listening starts at Load, once the window has the handle BeginInvoke needs.
+        if (!prive) nav.Load += (_, _) => Instance.Ecouter(nav);
         Application.Run(nav);
     }
 
