@@ -115,15 +115,16 @@ public class CoreWebView2Profile
         string nom = (string?)manifeste["name"] ?? "";
         if (nom.Trim().Length == 0) throw new InvalidDataException("manifest.json has no name.");
         var msg = Regex.Match(nom, "^__MSG_(.+)__$");
+        // A message name is read in the browser's language first, then the default locale, then English.
         if (msg.Success)
-            try
-            {
-                string langue = (string?)manifeste["default_locale"] ?? "en";
-                var messages = JsonNode.Parse(File.ReadAllText(Path.Combine(dossier, "_locales", langue, "messages.json")), null, Souple)!.AsObject();
-                var trouve = messages.FirstOrDefault(p => p.Key.Equals(msg.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).Value;
-                nom = (string?)trouve?["message"] ?? nom;
-            }
-            catch { }
+            foreach (var langue in new[] { (env.Options.Language ?? "").Split('-')[0], (string?)manifeste["default_locale"] ?? "en", "en" })
+                try
+                {
+                    var messages = JsonNode.Parse(File.ReadAllText(Path.Combine(dossier, "_locales", langue, "messages.json")), null, Souple)!.AsObject();
+                    var trouve = messages.FirstOrDefault(p => p.Key.Equals(msg.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).Value;
+                    if ((string?)trouve?["message"] is { Length: > 0 } texte) { nom = texte; break; }
+                }
+                catch { }
         // The id: 32 letters a–p from the SHA-256 of the folder's full path.
         using var sha = SHA256.Create();
         byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(dossier));
