@@ -1,0 +1,224 @@
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Web.WebView2.Core;
+
+namespace Garvadex.Tests;
+
+/// <summary>The bar's menus, through their buttons and the open Volet.</summary>
+public class MenusTests
+{
+    /// <summary>A loopback server on a free port, a thread per request.</summary>
+    static HttpListener Servir(Action<HttpListenerContext> repondre, out string adresse)
+    {
+        var t = new TcpListener(IPAddress.Loopback, 0);
+        t.Start(); adresse = $"http://127.0.0.1:{((IPEndPoint)t.LocalEndpoint).Port}/"; t.Stop();
+        var l = new HttpListener();
+        l.Prefixes.Add(adresse);
+        l.Start();
+        Task.Run(() => { try { while (true) { var c = l.GetContext(); Task.Run(() => { try { repondre(c); c.Response.Close(); } catch { } }); } } catch { } });
+        return l;
+    }
+
+    static void Ecrire(HttpListenerContext c, string texte, string type = "text/html")
+    {
+        var o = Encoding.UTF8.GetBytes(texte);
+        c.Response.ContentType = type;
+        c.Response.OutputStream.Write(o, 0, o.Length);
+    }
+
+    static void Fin(Task t) => Assert.True(Essai.Attendre(() => t.IsCompleted));
+
+    static void Clic(Control bouton) => Essai.Appeler(bouton, "OnClick", EventArgs.Empty);
+
+    static List<Ligne> Menu(Navigateur nav, string bouton)
+    {
+        Clic(Essai.Lire<Control>(nav, bouton));
+        List<Ligne>? lignes = null;
+        Assert.True(Essai.Attendre(() => (lignes = Essai.LignesDuVolet()) != null), bouton);
+        return lignes!;
+    }
+
+    static void Aller(Navigateur nav, string url)
+    {
+        nav.Actif!.Vue!.CoreWebView2.Navigate(url);
+        Assert.True(Essai.Attendre(() => nav.Actif!.Url == url && !nav.Actif.Charge), url);
+    }
+
+    [Fact]
+    public void LeBloqueurSeCoupeEtPermetLesPubsDuSite() => Essai.Sur(() =>
+    {
+        int pages = 0;
+        using var serveur = Servir(c =>
+        {
+            if (c.Request.Url.AbsolutePath != "/") { c.Response.StatusCode = 404; return; }
+            Interlocked.Increment(ref pages);
+            Ecrire(c, "<title>Pubs</title><img src=\"http://ads.doubleclick.net/p.png\">");
+        }, out var adresse);
+        var nav = Essai.Ouvrir();
+        try
+        {
+            int Bloquees() => Essai.Lire<int>(nav, "pubsBloquees");
+            int avant = Bloquees();
+            Aller(nav, adresse);
+            Assert.True(Essai.Attendre(() => Bloquees() == avant + 1));
+
+            Assert.True(Menu(nav, "boutonBloqueur")[0].Interrupteur);
+            Essai.Cliquer("Bloqueur de pubs");
+            Assert.False(Essai.LignesDuVolet()![0].Interrupteur);
+            Assert.False(Parametres.Lire().Bloqueur);
+            Essai.Cliquer("Bloqueur de pubs");
+
+            // La bulle demande, son action confirme : l'onglet se recharge, la pub passe.
+            Essai.Cliquer("Autoriser les pubs sur ce site");
+            Assert.Empty(nav.Reglages.PubsPermises);
+            var bulle = Essai.Lire<Bulle>(nav, "bulle");
+            var zone = Essai.Lire<Rectangle>(bulle, "ZoneAction");
+            Essai.Appeler(bulle, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, zone.X + 2, zone.Y + 2, 0));
+            Assert.True(Essai.Attendre(() => pages == 2 && !nav.Actif!.Charge));
+            Essai.Pomper(300);
+            Assert.Equal(avant + 1, Bloquees());
+
+            // Reprendre l'exception bloque de nouveau.
+            Menu(nav, "boutonBloqueur");
+            Essai.Cliquer("Autoriser les pubs sur ce site");
+            Assert.Empty(nav.Reglages.PubsPermises);
+            Assert.True(Essai.Attendre(() => pages == 3 && Bloquees() == avant + 2));
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesTelechargementsMontrentLeurProgres() => Essai.Sur(() =>
+    {
+        using var lache = new ManualResetEventSlim();
+        using var serveur = Servir(c =>
+        {
+            if (c.Request.Url.AbsolutePath == "/fini.mp3") { Ecrire(c, "0123456789", "audio/mpeg"); return; }
+            // Le long fichier attend le test après un bloc de 64 Kio.
+            var r = c.Response;
+            r.ContentType = "audio/mpeg";
+            r.ContentLength64 = 200000;
+            r.OutputStream.Write(new byte[70000], 0, 70000);
+            r.OutputStream.Flush();
+            lache.Wait(10000);
+            r.OutputStream.Write(new byte[130000], 0, 130000);
+        }, out var adresse);
+        Telechargements().Clear();
+        File.Delete(Path.Combine(Essai.Dossier, "telechargements.json"));
+        var nav = Essai.Ouvrir();
+        try
+        {
+            nav.Actif!.Vue!.CoreWebView2.Navigate(adresse + "fini.mp3");
+            Assert.True(Essai.Attendre(() => UnTel(t => Lu(t, "Etat") == "fini")));
+            nav.Actif!.Vue!.CoreWebView2.Navigate(adresse + "long.mp3");
+            Assert.True(Essai.Attendre(() => UnTel(t => Lu(t, "Nom") == "long.mp3" && Essai.Lire<long>(t, "Recu") > 0)));
+
+            var lignes = Menu(nav, "boutonTelechargements");
+            Assert.Equal(["long.mp3", "fini.mp3"], lignes.Take(2).Select(l => l.Titre));
+            Assert.Equal(65536 / 200000.0, lignes[0].Progres);
+            Assert.True(lignes[1] is { Progres: null, Actif: true, Badge: "mp3" });
+
+            Essai.Cliquer("Afficher plus");
+            Assert.True(Essai.Attendre(() => nav.Onglets.Any(o => o.Url.StartsWith("https://accueil.garvadex/telechargements.html"))));
+        }
+        finally
+        {
+            lache.Set();
+            Essai.Attendre(() => !UnTel(t => Lu(t, "Etat") == "encours"));
+            foreach (var t in Telechargements()) File.Delete(Lu(t, "Chemin"));
+            Essai.Fermer(nav);
+        }
+    });
+
+    static IList Telechargements() => Essai.Lire<IList>(typeof(Navigateur), "telechargements");
+    static string Lu(object t, string champ) => Essai.Lire<string>(t, champ);
+    static bool UnTel(Func<object, bool> test) => Telechargements().Cast<object>().Any(test);
+
+    [Fact]
+    public void LeVpnMontreSonEtatEtSeLance() => Essai.Sur(() =>
+    {
+        using var serveur = Servir(c => c.Response.StatusCode = 404, out var adresse);
+        var nav = Essai.Ouvrir();
+        try
+        {
+            nav.Reglages.Serveur = adresse.TrimEnd('/');
+            Assert.Equal("Éteint", Menu(nav, "vpn")[0].Titre);
+            Essai.Cliquer("Activer le VPN");
+            Assert.Equal("Connexion…", Essai.LignesDuVolet()![0].Titre);
+            // Sans compte, l'annonce échoue et tout revient à éteint.
+            Essai.Attendre(() => Essai.Lire<string>(nav, "vpnEtat") != "connexion");
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesOutilsProposentLaVideoEtCoupentLeGpu() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            // L'accueil n'est pas une vidéo.
+            var o = nav.Actif!;
+            Assert.False(Menu(nav, "boutonOutils").First(l => l.Titre == "Prod en MP3").Actif);
+            Essai.Cliquer("Accélération matérielle");
+            Assert.True(Essai.Attendre(() => o.SansGpu && o.Vue?.CoreWebView2 != null && !o.Charge));
+
+            // Une vidéo YouTube, lue dans un dossier du test.
+            Essai.Page("yt/watch", "<title>Clip</title>");
+            o.Vue!.CoreWebView2.SetVirtualHostNameToFolderMapping("www.youtube.com", Path.Combine(Essai.Dossier, "pages", "yt"), CoreWebView2HostResourceAccessKind.Deny);
+            Aller(nav, "https://www.youtube.com/watch?v=abc");
+            var lignes = Menu(nav, "boutonOutils");
+            Assert.All(lignes.Where(l => l.Badge != null), l => Assert.True(l.Actif));
+            Assert.False(lignes.First(l => l.Titre == "Accélération matérielle").Interrupteur);
+            Essai.Cliquer("Prod en MP3");
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2));
+            Assert.Equal("https://garvadex.store/downloader?url=https%3A%2F%2Fwww.youtube.com%2Fwatch%3Fv%3Dabc&format=mp3%3A320&prod=1", nav.Onglets[1].Url);
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesOutilsLaterauxAjoutentEtRetirentUnBouton() => Essai.Sur(() =>
+    {
+        var nav = Essai.Ouvrir();
+        try
+        {
+            var boutons = Essai.Lire<List<Bouton>>(nav, "boutonsDePanneau");
+            Menu(nav, "boutonOutilsLateraux");
+            Essai.Cliquer("Tap tempo");
+            Clic(Assert.Single(boutons, x => (string)x.Tag == "outil:tap-tempo"));
+            Assert.Equal("outil:tap-tempo", Essai.Lire<string>(nav, "panneauOuvert"));
+            Assert.Equal("Tap tempo", Essai.Lire<Label>(nav, "titreDePanneau").Text);
+
+            Menu(nav, "boutonOutilsLateraux");
+            Essai.Cliquer("Tap tempo");
+            Assert.DoesNotContain(boutons, x => (string)x.Tag == "outil:tap-tempo");
+            Assert.Null(Essai.Lire<string?>(nav, "panneauOuvert"));
+            Assert.Empty(Parametres.Lire().OutilsLateraux);
+        }
+        finally { Essai.Fermer(nav); }
+    });
+
+    [Fact]
+    public void LesExtensionsSontListeesEtLeStoreSOuvre() => Essai.Sur(() =>
+    {
+        var source = Path.GetDirectoryName(new Uri(Essai.Page("ext-menus/manifest.json", "{\"manifest_version\":3,\"name\":\"Essai des menus\",\"version\":\"1\"}")).LocalPath);
+        var nav = Essai.Ouvrir();
+        try
+        {
+            Essai.Attendre(nav, "Installer", source, "essai-menus");
+            Assert.Contains(Menu(nav, "boutonExtensions"), l => l.Titre == "Essai des menus" && l.Actif);
+            Essai.Cliquer("Chrome Web Store");
+            Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Url == "https://chromewebstore.google.com/"));
+        }
+        finally
+        {
+            var liste = nav.Onglets[0].Vue!.CoreWebView2.Profile.GetBrowserExtensionsAsync();
+            Fin(liste);
+            foreach (var e in liste.Result.Where(e => e.Name == "Essai des menus")) Fin(e.RemoveAsync());
+            Essai.Fermer(nav);
+        }
+    });
+}
