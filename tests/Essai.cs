@@ -19,7 +19,14 @@ static class Essai
 
     static Essai()
     {
+        // The tests run in the host's own domain (Mono crashes unloading a test domain whose pool
+        // work is still queued), so its base is pointed at the tests' folder, where accueil/ lies,
+        // as a test domain's would be.
+        var domaine = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(AppDomain.CurrentDomain)!;
+        domaine.ApplicationBase = Path.GetDirectoryName(typeof(Essai).Assembly.Location) + Path.DirectorySeparatorChar;
         Parametres.Dossier = Dossier;
+        // Loopback servers of the tests block pool threads; Mono adds new ones slowly.
+        ThreadPool.SetMinThreads(32, 32);
         var fil = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

@@ -120,16 +120,17 @@ public class PagesTests
         libre.Start();
         string lent = $"http://127.0.0.1:{((IPEndPoint)libre.LocalEndpoint).Port}/";
         libre.Stop();
+        var fin = new ManualResetEventSlim();
         var serveur = new HttpListener { Prefixes = { lent } };
         serveur.Start();
-        // Half the file, then nothing for 15 s: the download keeps running.
+        // Half the file, then nothing until the test ends: the download keeps running.
         Task.Run(() =>
         {
             var r = serveur.GetContext().Response;
             (r.ContentType, r.ContentLength64) = ("application/zip", 2000);
             r.OutputStream.Write(new byte[1000], 0, 1000);
             r.OutputStream.Flush();
-            Thread.Sleep(15000);
+            fin.Wait(15000);
             serveur.Close();
         });
         nav.Reglages.DossierTelechargements = Directory.CreateDirectory(Path.Combine(Essai.Dossier, "dl")).FullName;
@@ -149,6 +150,7 @@ public class PagesTests
         Liste("dlVider", "petit.zip", null);
         Liste("dlAnnuler", "lent.zip", "annule");
         Assert.Empty(Liste("dlRetirer", "lent.zip", null)["liste"]!.AsArray());
+        fin.Set();
     });
 
     [Fact]
