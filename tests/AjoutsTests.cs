@@ -1,21 +1,14 @@
-using System.Collections;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Garvadex;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace Garvadex.Tests;
 
 /// <summary>The ad blocker, downloads and page-side shortcuts, through the WebView2 stand-in.</summary>
 public class AjoutsTests
 {
-    const BindingFlags Prive = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-    static string Bulle(Navigateur nav) => Essai.Lire<string>(Essai.Lire<object>(nav, "bulle"), "texte") ?? "";
-
     [Fact]
     public void LeBloqueurRefuseEtCompteLesPubs() => Essai.Sur(() =>
     {
@@ -49,36 +42,15 @@ public class AjoutsTests
     static readonly byte[] Paquet = Enumerable.Range(0, 200_000).Select(i => (byte)(i * 7)).ToArray();
     static readonly ManualResetEventSlim lacher = new();
 
-    static string Serveur(HttpListener l)
+    static void Repondre(HttpListenerContext x)
     {
-        var t = new TcpListener(IPAddress.Loopback, 0);
-        t.Start(); int port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
-        l.Prefixes.Add($"http://127.0.0.1:{port}/");
-        l.Start();
-        Task.Run(async () =>
-        {
-            while (l.IsListening)
-            {
-                HttpListenerContext x;
-                try { x = await l.GetContextAsync(); } catch { return; }
-                _ = Task.Run(() =>
-                {
-                    try
-                    {
-                        var r = x.Response;
-                        r.ContentType = "application/zip";
-                        bool lent = x.Request.Url.AbsolutePath == "/lent.zip";
-                        r.ContentLength64 = lent ? 1 << 20 : Paquet.Length;
-                        r.OutputStream.Write(Paquet, 0, lent ? 65536 : Paquet.Length);
-                        r.OutputStream.Flush();
-                        if (lent) { lacher.Wait(10000); r.OutputStream.Write(new byte[(1 << 20) - 65536], 0, (1 << 20) - 65536); }
-                        r.Close();
-                    }
-                    catch { }
-                });
-            }
-        });
-        return $"http://127.0.0.1:{port}/";
+        var r = x.Response;
+        r.ContentType = "application/zip";
+        bool lent = x.Request.Url.AbsolutePath == "/lent.zip";
+        r.ContentLength64 = lent ? 1 << 20 : Paquet.Length;
+        r.OutputStream.Write(Paquet, 0, lent ? 65536 : Paquet.Length);
+        r.OutputStream.Flush();
+        if (lent) { lacher.Wait(10000); r.OutputStream.Write(new byte[(1 << 20) - 65536], 0, (1 << 20) - 65536); }
     }
 
     static JsonObject? Liste(Navigateur nav, string nom)
@@ -88,12 +60,11 @@ public class AjoutsTests
     public void UnTelechargementArriveSeGardeEtSAnnule() => Essai.Sur(() =>
     {
         // Navigateur keeps the list statically: each start begins with none, and reads the file.
-        void Demarrage() { ((IList)Essai.Lire<object>(typeof(Navigateur), "telechargements")).Clear(); typeof(Navigateur).GetField("telechargementsLus", Prive)!.SetValue(null, false); }
+        void Demarrage() { Essai.Telechargements.Clear(); typeof(Navigateur).GetField("telechargementsLus", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false); }
         string fichier = Path.Combine(Essai.Dossier, "telechargements.json");
         File.Delete(fichier);
         Demarrage();
-        using var l = new HttpListener();
-        string adresse = Serveur(l);
+        using var l = Essai.Servir(Repondre, out var adresse);
         lacher.Reset();
         string dossier = Directory.CreateDirectory(Path.Combine(Essai.Dossier, "dl-" + Guid.NewGuid().ToString("N"))).FullName;
         var nav = Essai.Ouvrir();
@@ -103,7 +74,7 @@ public class AjoutsTests
             Essai.Appeler(nav, "AppliquerDossierTelechargements");
             var c = nav.Actif!.Vue!.CoreWebView2;
             c.Navigate(adresse + "paquet.zip");
-            Assert.True(Essai.Attendre(() => Bulle(nav) == "Téléchargé : paquet.zip"), Bulle(nav));
+            Assert.True(Essai.Attendre(() => Essai.Bulle(nav) == "Téléchargé : paquet.zip"), Essai.Bulle(nav));
             Assert.Equal(Paquet, File.ReadAllBytes(Path.Combine(dossier, "paquet.zip")));
             var d = Liste(nav, "paquet.zip")!;
             Assert.Equal(("fini", true, (long)Paquet.Length), ((string?)d["etat"], (bool)d["existe"]!, (long)d["recu"]!));
@@ -140,8 +111,7 @@ public class AjoutsTests
             var vue = nav.Actif!.Vue!;
             int avant = nav.Onglets.Count, accelerateur = 0;
             Essai.Lire<CoreWebView2Controller>(vue, "_coreWebView2Controller").AcceleratorKeyPressed += (_, _) => accelerateur++;
-            object[] args = [Message.Create(vue.Handle, 0x100, (IntPtr)(int)Keys.T, IntPtr.Zero), Keys.Control | Keys.T];
-            Assert.True((bool)typeof(WebView2).GetMethod("ProcessCmdKey", Prive)!.Invoke(vue, args));
+            Assert.True(Essai.Clavier(vue, Keys.Control | Keys.T, Message.Create(vue.Handle, 0x100, (IntPtr)(int)Keys.T, IntPtr.Zero)));
             Essai.Pomper(300);
             Assert.Equal((1, avant + 1), (accelerateur, nav.Onglets.Count));
         }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using Garvadex;
 
@@ -11,45 +9,27 @@ public class BarreAdresseTests
     // Pages on loopback titled "Page <path>"; /lent answers after 5 s.
     sealed class Serveur : IDisposable
     {
-        readonly HttpListener ecoute = new();
+        readonly HttpListener ecoute;
         public readonly string Adresse;
-        public readonly List<string> Vus = [];
-        public Serveur()
-        {
-            var t = new TcpListener(IPAddress.Loopback, 0);
-            t.Start(); int port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
-            Adresse = $"http://127.0.0.1:{port}/";
-            ecoute.Prefixes.Add(Adresse);
-            ecoute.Start();
-            Task.Run(async () => { while (true) { var c = await ecoute.GetContextAsync(); _ = Repondre(c); } });
-        }
-        async Task Repondre(HttpListenerContext c)
+        readonly List<string> vus = [];
+        public Serveur() => ecoute = Essai.Servir(c =>
         {
             string p = c.Request.Url!.AbsolutePath.Trim('/');
-            lock (Vus) Vus.Add(p);
-            if (p == "lent") await Task.Delay(5000);
-            var o = Encoding.UTF8.GetBytes($"<title>Page {p}</title>");
+            lock (vus) vus.Add(p);
+            if (p == "lent") Thread.Sleep(5000);
             c.Response.StatusCode = p == "favicon.ico" ? 404 : 200;
-            c.Response.ContentType = "text/html; charset=utf-8";
-            try { c.Response.OutputStream.Write(o, 0, o.Length); c.Response.Close(); } catch { }
-        }
+            Essai.Ecrire(c, $"<title>Page {p}</title>");
+        }, out Adresse);
         public string this[string p] => Adresse + p;
-        public int Fois(string p) { lock (Vus) return Vus.Count(v => v == p); }
+        public int Fois(string p) { lock (vus) return vus.Count(v => v == p); }
         public void Dispose() => ecoute.Close();
     }
 
     static Champ Champ(Navigateur nav) => Essai.Lire<Champ>(nav, "champ");
-    static void Cliquer(Control c) => Essai.Appeler(c, "OnClick", EventArgs.Empty);
-
-    static void Taper(Navigateur nav, string texte, Keys touche = Keys.Enter)
-    {
-        Champ(nav).Saisie.Text = texte;
-        Essai.Touche(Champ(nav).Saisie, touche);
-    }
 
     static void Charger(Navigateur nav, string url)
     {
-        Taper(nav, url);
+        Essai.Taper(nav, url);
         Assert.True(Essai.Attendre(() => nav.Actif!.Url == url && !nav.Actif.Charge), url);
     }
 
@@ -59,8 +39,7 @@ public class BarreAdresseTests
     static ToolStripItem[] Articles() => Menu()!.Items.Cast<ToolStripItem>().ToArray();
     static void Choisir(string texte) => Articles().First(x => x.Text == texte).PerformClick();
 
-    static void Souris(BarreFavoris barre, Rectangle r, MouseButtons b)
-        => Essai.Appeler(barre, "OnMouseUp", new MouseEventArgs(b, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0));
+    static void Souris(BarreFavoris barre, Rectangle r, MouseButtons b) => Essai.Souris(barre, "Up", new(r.X + r.Width / 2, r.Y + r.Height / 2), b);
 
     [Fact]
     public void EntreeResoutLaSaisie() => Essai.Sur(() =>
@@ -75,7 +54,7 @@ public class BarreAdresseTests
             { partis.Add(e.Uri); e.Cancel = !e.Uri.StartsWith(s.Adresse); };
             void Mene(string texte, string attendu, Keys touche = Keys.Enter)
             {
-                Taper(nav, texte, touche);
+                Essai.Taper(nav, texte, touche);
                 Assert.True(Essai.Attendre(() => partis.Contains(attendu)), attendu);
             }
             Charger(nav, s["plein"]);
@@ -102,19 +81,19 @@ public class BarreAdresseTests
         {
             Charger(nav, s["a"]);
             Charger(nav, s["b"]);
-            Cliquer(Essai.Lire<Bouton>(nav, "retour"));
+            Essai.Clic(Essai.Lire<Bouton>(nav, "retour"));
             Assert.True(Essai.Attendre(() => nav.Actif!.Url == s["a"]));
-            Cliquer(Essai.Lire<Bouton>(nav, "avance"));
+            Essai.Clic(Essai.Lire<Bouton>(nav, "avance"));
             Assert.True(Essai.Attendre(() => nav.Actif!.Url == s["b"] && !nav.Actif.Charge));
             var recharger = Essai.Lire<Bouton>(nav, "recharger");
             int avant = s.Fois("b");
-            Cliquer(recharger);
+            Essai.Clic(recharger);
             Assert.True(Essai.Attendre(() => s.Fois("b") == avant + 1 && !nav.Actif!.Charge));
 
             // While /lent loads, the same button stops it, well before 5 s.
-            Taper(nav, s["lent"]);
+            Essai.Taper(nav, s["lent"]);
             Assert.True(Essai.Attendre(() => nav.Actif!.Charge && s.Fois("lent") == 1));
-            Cliquer(recharger);
+            Essai.Clic(recharger);
             Assert.True(Essai.Attendre(() => !nav.Actif!.Charge, 1500));
             Assert.Equal(s["b"], nav.Actif!.Url);
         }
@@ -154,7 +133,7 @@ public class BarreAdresseTests
             int i = lignes.FindIndex(l => l.Titre == "Page girafe" && l.Url == s["girafe"]);
             Assert.True(i > 0);
             Assert.Null(liste.Selection);
-            Essai.Appeler(liste, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 20, liste.Height * (2 * i + 1) / (2 * lignes.Count), 0));
+            Essai.Souris(liste, "Click", new(20, liste.Height * (2 * i + 1) / (2 * lignes.Count)));
             Assert.False(liste.Visible);
             Assert.True(Essai.Attendre(() => nav.Actif!.Url == s["girafe"]));
             // Escape hides the list: Enter then takes the typed text, not the old highlight.
@@ -179,7 +158,7 @@ public class BarreAdresseTests
             Charger(nav, s["etoile"]);
             var etoile = Champ(nav).Etoile;
             Assert.True(etoile.Visible);
-            Cliquer(etoile);
+            Essai.Clic(etoile);
             Assert.Equal("\uE735", etoile.Glyphe);
             barre.Refresh();
             Assert.Equal("Page etoile", (string?)Assert.Single(places).X["nom"]);

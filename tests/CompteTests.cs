@@ -20,8 +20,6 @@ public class CompteTests
 
     static int Port(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
 
-    static int PortLibre() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = Port(l); l.Stop(); return p; }
-
     // A raw loopback listener: /effacer deletes the sign-in cookie; as the relay, site.exemple answers
     // 401, anything else 407 until the relay's credentials come.
     static TcpListener Relais()
@@ -95,7 +93,7 @@ public class CompteTests
     public void LeProfilSuitLeCompte() => Essai.Sur(() =>
     {
         var relais = Relais();
-        int port = PortLibre();
+        int port = Essai.PortLibre();
         var s = Serveur.Demarrer(port, "1.0.0", "");
         var nav = Ouvrir(s);
         try
@@ -140,7 +138,7 @@ public class CompteTests
     {
         var relais = Relais();
         string adresseRelais = "127.0.0.1:" + Port(relais);
-        int port = PortLibre();
+        int port = Essai.PortLibre();
         var s = Serveur.Demarrer(port, "1.0.0", "", adresseRelais);
         var nav = Ouvrir(s);
         var bulle = Essai.Lire<Control>(nav, "bulle");
@@ -150,7 +148,7 @@ public class CompteTests
             Aller(nav, $"http://{adresseRelais}/effacer", "200");
             Essai.Attendre(nav, "Changer", "Vpn", JsonValue.Create(true));
             Assert.Equal("eteint", Etat());
-            Assert.StartsWith("Connecte-toi", Essai.Lire<string>(bulle, "texte"));
+            Assert.StartsWith("Connecte-toi", Essai.Bulle(nav));
             Assert.Equal("Me connecter", Essai.Lire<string>(bulle, "action"));
 
             Aller(nav, s.Adresse + "/connexion?nom=bea", "Connecté : bea");
@@ -181,7 +179,7 @@ public class CompteTests
             s = Serveur.Demarrer(port, "1.0.0", "", adresseRelais);
             Poser(nav, "vpnAnnonce", DateTime.Now.AddMinutes(-11));
             Essai.Appeler(nav, "Entretien");
-            Assert.True(Essai.Attendre(() => Essai.Lire<string>(bulle, "texte").Contains("expiré"), 10000));
+            Assert.True(Essai.Attendre(() => Essai.Bulle(nav).Contains("expiré"), 10000));
             Assert.Equal("eteint", Etat());
             Assert.DoesNotContain("--proxy-server", Arguments(nav));
             Assert.Equal("Me connecter", Essai.Lire<string>(bulle, "action"));

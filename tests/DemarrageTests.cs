@@ -13,9 +13,7 @@ public class DemarrageTests
             Assert.Single(nav.Onglets);
             Assert.StartsWith("https://accueil.garvadex/index.html", nav.Onglets[0].Url);
             var page = Essai.Page("bonjour.html", "<html><head><title>Bonjour Garvadex</title></head><body>Salut</body></html>");
-            var champ = Essai.Lire<Champ>(nav, "champ");
-            champ.Saisie.Text = page;
-            Essai.Touche(champ.Saisie, Keys.Enter);
+            Essai.Taper(nav, page);
             Assert.True(Essai.Attendre(() => nav.Actif!.Titre == "Bonjour Garvadex"));
             Assert.Equal(page, nav.Actif!.Url);
             Assert.Equal("Bonjour Garvadex — GARVADEX", nav.Text);

@@ -1,6 +1,11 @@
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Garvadex;
+using Microsoft.Web.WebView2.Core;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -93,6 +98,83 @@ static class Essai
         var e = new KeyEventArgs(touches);
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, [e]);
         return e;
+    }
+
+    /// <summary>Presses keys through the control's ProcessCmdKey, as a form sees them; says whether they were taken.</summary>
+    public static bool Clavier(Control c, Keys touches, Message m = default) => (bool)Appeler(c, "ProcessCmdKey", m, touches)!;
+
+    /// <summary>Types into the address field and presses a key.</summary>
+    public static void Taper(Navigateur nav, string texte, Keys touche = Keys.Enter)
+    {
+        var saisie = Lire<Champ>(nav, "champ").Saisie;
+        saisie.Text = texte;
+        Touche(saisie, touche);
+    }
+
+    /// <summary>Clicks a control (a Bouton acts on OnClick).</summary>
+    public static void Clic(Control c) => Appeler(c, "OnClick", EventArgs.Empty);
+
+    /// <summary>Raises a mouse event ("Down", "Move", "Up", "Click") on a control at that point.</summary>
+    public static void Souris(Control c, string quoi, Point p, MouseButtons b = MouseButtons.Left)
+        => Appeler(c, "OnMouse" + quoi, new MouseEventArgs(b, 1, p.X, p.Y, 0));
+
+    /// <summary>The text the window's Bulle shows.</summary>
+    public static string Bulle(Navigateur nav) => Lire<string>(Lire<object>(nav, "bulle"), "texte") ?? "";
+
+    /// <summary>Opens an internal page (none: the home tab) and gives its view once loaded.</summary>
+    public static CoreWebView2 Interne(Navigateur nav, string page)
+    {
+        page = "https://accueil.garvadex/" + page;
+        if (!page.EndsWith("/")) Appeler(nav, "OuvrirInterne", page);
+        Assert.True(Attendre(() => nav.Actif?.Vue?.CoreWebView2?.Source.StartsWith(page) == true && !nav.Actif.Charge));
+        return nav.Actif!.Vue!.CoreWebView2;
+    }
+
+    /// <summary>Posts from the page, as its script does, and gives the first reply of that type that fits.</summary>
+    public static JsonObject Poster(CoreWebView2 c, string json, string type = "etat", Func<JsonObject, bool>? ok = null)
+    {
+        c.MessagesRecus.Clear();
+        c.PosterMessage(json);
+        JsonObject? r = null;
+        Assert.True(Attendre(() => (r = c.MessagesRecus.Select(m => JsonNode.Parse(m)!.AsObject())
+            .FirstOrDefault(m => (string?)m["type"] == type && ok?.Invoke(m) != false)) != null, 10000), json);
+        return r!;
+    }
+
+    /// <summary>The downloads Navigateur keeps statically for the whole run.</summary>
+    public static IList Telechargements => Lire<IList>(typeof(Navigateur), "telechargements");
+
+    /// <summary>Starts with no download, in the list or in its file.</summary>
+    public static void SansTelechargements() { Telechargements.Clear(); File.Delete(Path.Combine(Dossier, "telechargements.json")); }
+
+    /// <summary>A free loopback port.</summary>
+    public static int PortLibre() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+
+    /// <summary>A loopback HTTP server at adresse (ending in /): each request is answered on a pool thread, so a
+    /// slow answer holds no other, and its response closed after. Closing the listener ends it.</summary>
+    public static HttpListener Servir(Action<HttpListenerContext> repondre, out string adresse)
+    {
+        adresse = $"http://127.0.0.1:{PortLibre()}/";
+        var l = new HttpListener { Prefixes = { adresse } };
+        l.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext c;
+                try { c = await l.GetContextAsync(); } catch { return; }
+                _ = Task.Run(() => { try { repondre(c); c.Response.Close(); } catch { } });
+            }
+        });
+        return l;
+    }
+
+    /// <summary>Writes a text answer.</summary>
+    public static void Ecrire(HttpListenerContext c, string texte, string type = "text/html")
+    {
+        var o = System.Text.Encoding.UTF8.GetBytes(texte);
+        c.Response.ContentType = type;
+        c.Response.OutputStream.Write(o, 0, o.Length);
     }
 
     /// <summary>The lines of the open Volet, or null when none is open.</summary>

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -11,23 +10,11 @@ public class ExtensionsTests
 {
     static readonly string A = new('a', 32), B = new('b', 32);
 
-    static string Bulle(Navigateur nav) => Essai.Lire<string>(Essai.Lire<object>(nav, "bulle"), "texte") ?? "";
-
-    static CoreWebView2 Page(Navigateur nav)
-    {
-        Essai.Appeler(nav, "OuvrirInterne", "https://accueil.garvadex/parametres.html");
-        Assert.True(Essai.Attendre(() => nav.Actif?.Vue?.CoreWebView2?.Source.EndsWith("parametres.html") == true && !nav.Actif.Charge));
-        return nav.Actif!.Vue!.CoreWebView2;
-    }
+    static CoreWebView2 Page(Navigateur nav) => Essai.Interne(nav, "parametres.html");
 
     // Posts a page message; gives the extensions of the state sent back, by name.
     static Dictionary<string, (string id, bool active)> Poster(CoreWebView2 c, string json)
-    {
-        c.MessagesRecus.Clear();
-        c.PosterMessage(json);
-        Assert.True(Essai.Attendre(() => c.MessagesRecus.Count > 0, 10000), json);
-        return JsonNode.Parse(c.MessagesRecus[0])!["extensions"]!.AsArray().ToDictionary(e => (string)e!["nom"]!, e => ((string)e!["id"]!, (bool)e["active"]!));
-    }
+        => Essai.Poster(c, json)["extensions"]!.AsArray().ToDictionary(e => (string)e!["nom"]!, e => ((string)e!["id"]!, (bool)e["active"]!));
 
     // A window with no extension installed, and other browsers' profiles in a LOCALAPPDATA of its
     // own: Chrome's two both hold A (newest version counts), one holds B; Edge a third.
@@ -76,19 +63,19 @@ public class ExtensionsTests
     public void UnLienDuStore() => Avec((nav, c) =>
     {
         Poster(c, """{"type":"extStore","lien":"https://chromewebstore.google.com/category/extensions"}""");
-        Assert.StartsWith("Colle le lien d'une extension", Bulle(nav));
+        Assert.StartsWith("Colle le lien d'une extension", Essai.Bulle(nav));
         // No name server here knows clients2.google.com: the download fails at once.
         Poster(c, $$"""{"type":"extStore","lien":"https://chromewebstore.google.com/detail/x/{{A}}"}""");
-        Assert.Equal("Cette extension n'a pas pu être téléchargée.", Bulle(nav));
+        Assert.Equal("Cette extension n'a pas pu être téléchargée.", Essai.Bulle(nav));
     });
 
     [Fact]
     public void LesExtensionsDAilleursUneFoisChacunePuisActiverRetirer() => Avec((nav, c) =>
     {
         Assert.Equal(["Réglages seuls", "Sans fenêtre", "Traducteur"], Poster(c, """{"type":"extReprendre"}""").Keys.OrderBy(n => n));
-        Assert.Equal("3 extensions reprises.", Bulle(nav));
+        Assert.Equal("3 extensions reprises.", Essai.Bulle(nav));
         string id = Poster(c, """{"type":"extReprendre"}""")["Traducteur"].id;
-        Assert.Equal("Aucune nouvelle extension à reprendre.", Bulle(nav));
+        Assert.Equal("Aucune nouvelle extension à reprendre.", Essai.Bulle(nav));
 
         // Enable, disable and remove one.
         Assert.False(Poster(c, $$"""{"type":"extActiver","id":"{{id}}","active":false}""")["Traducteur"].active);
@@ -113,7 +100,7 @@ public class ExtensionsTests
         Assert.Equal($"chrome-extension://{ids["Traducteur"].id}/popup.html", Ouvrir("Traducteur"));
         Assert.Equal($"chrome-extension://{ids["Réglages seuls"].id}/options.html", Ouvrir("Réglages seuls"));
         Assert.Null(Ouvrir("Sans fenêtre"));
-        Assert.Equal("Cette extension n'a pas de fenêtre : elle agit directement sur les pages.", Bulle(nav));
+        Assert.Equal("Cette extension n'a pas de fenêtre : elle agit directement sur les pages.", Essai.Bulle(nav));
     });
 
     [Fact]
@@ -138,7 +125,7 @@ public class ExtensionsTests
             c = nav.Actif!.Vue!.CoreWebView2;
             c.Navigate($"http://magasin.invalid/{B}.crx");
             // The id comes from the file name: without it the store would ask for a link.
-            Assert.True(Essai.Attendre(() => Bulle(nav) == "Cette extension n'a pas pu être téléchargée.", 10000), Bulle(nav));
+            Assert.True(Essai.Attendre(() => Essai.Bulle(nav) == "Cette extension n'a pas pu être téléchargée.", 10000), Essai.Bulle(nav));
             Assert.Equal($"GET http://magasin.invalid/{B}.crx HTTP/1.1", demande);
             Assert.False(File.Exists(Path.Combine(c.Profile.DefaultDownloadFolderPath, B + ".crx")));
         }

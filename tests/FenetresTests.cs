@@ -43,9 +43,9 @@ public class FenetresTests
         var nav = Essai.Ouvrir();
         try
         {
-            Essai.Appeler(nav, "ProcessCmdKey", new Message(), Keys.Control | Keys.N);
+            Essai.Clavier(nav, Keys.Control | Keys.N);
             Assert.Equal([Installation.Exe, "--nouvelle-fenetre", "--portable"], Lance("--nouvelle-fenetre").Skip(1));
-            Essai.Appeler(nav, "ProcessCmdKey", new Message(), Keys.Control | Keys.Shift | Keys.N);
+            Essai.Clavier(nav, Keys.Control | Keys.Shift | Keys.N);
             Assert.Equal([Installation.Exe, "--prive", "--portable"], Lance("--prive").Skip(1));
         }
         finally { Essai.Fermer(nav); }

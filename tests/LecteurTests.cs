@@ -47,7 +47,6 @@ public class LecteurTests
         return false;
     }
 
-    static void Clic(Control c) => Essai.Appeler(c, "OnClick", EventArgs.Empty);
     static CoreWebView2 Coeur(Onglet o) => o.Vue!.CoreWebView2;
 
     [Fact]
@@ -63,11 +62,11 @@ public class LecteurTests
             Assert.False(bouton.Visible);
             Coeur(musique).JouerSon(true);
             Assert.True(Essai.Attendre(() => bouton.Visible && bouton.Temoin));
-            Clic(bouton);
+            Essai.Clic(bouton);
             var panneau = Essai.Lire<Lecteur>(nav, "panneauLecteur");
             Assert.True(panneau.Visible);
             Assert.Equal("Musique", Essai.Lire<string>(panneau, "Titre"));
-            Clic(Essai.Lire<Bouton>(panneau, "aller"));
+            Essai.Clic(Essai.Lire<Bouton>(panneau, "aller"));
             Assert.True(Essai.Attendre(() => nav.Actif == musique && musique.Vue!.Visible));
             Assert.False(panneau.Visible);
             // The page stops: the mark goes out, the button stays until its tab is closed.
@@ -99,9 +98,8 @@ public class LecteurTests
             Assert.True(Essai.Attendre(() => Process.GetProcessesByName("reaper").Any()));
             var studio = Essai.Lire<Bouton>(nav, "studio");
             Assert.True(Tours(nav, () => studio.Visible));
-            var bulle = Essai.Lire<Control>(nav, "bulle");
-            Assert.True(bulle.Visible);
-            Assert.Contains("REAPER", Essai.Lire<string>(bulle, "texte"));
+            Assert.True(Essai.Lire<Control>(nav, "bulle").Visible);
+            Assert.Contains("REAPER", Essai.Bulle(nav));
             Montrer(nav, accueil);
             cache.CacheDepuis = DateTime.Now.AddSeconds(-2);
             Essai.Appeler(nav, "Entretien");

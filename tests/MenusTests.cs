@@ -1,7 +1,3 @@
-using System.Collections;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Microsoft.Web.WebView2.Core;
 
 namespace Garvadex.Tests;
@@ -9,32 +5,11 @@ namespace Garvadex.Tests;
 /// <summary>The bar's menus, through their buttons and the open Volet.</summary>
 public class MenusTests
 {
-    /// <summary>A loopback server on a free port, a thread per request.</summary>
-    static HttpListener Servir(Action<HttpListenerContext> repondre, out string adresse)
-    {
-        var t = new TcpListener(IPAddress.Loopback, 0);
-        t.Start(); adresse = $"http://127.0.0.1:{((IPEndPoint)t.LocalEndpoint).Port}/"; t.Stop();
-        var l = new HttpListener();
-        l.Prefixes.Add(adresse);
-        l.Start();
-        Task.Run(() => { try { while (true) { var c = l.GetContext(); Task.Run(() => { try { repondre(c); c.Response.Close(); } catch { } }); } } catch { } });
-        return l;
-    }
-
-    static void Ecrire(HttpListenerContext c, string texte, string type = "text/html")
-    {
-        var o = Encoding.UTF8.GetBytes(texte);
-        c.Response.ContentType = type;
-        c.Response.OutputStream.Write(o, 0, o.Length);
-    }
-
     static void Fin(Task t) => Assert.True(Essai.Attendre(() => t.IsCompleted));
-
-    static void Clic(Control bouton) => Essai.Appeler(bouton, "OnClick", EventArgs.Empty);
 
     static List<Ligne> Menu(Navigateur nav, string bouton)
     {
-        Clic(Essai.Lire<Control>(nav, bouton));
+        Essai.Clic(Essai.Lire<Control>(nav, bouton));
         List<Ligne>? lignes = null;
         Assert.True(Essai.Attendre(() => (lignes = Essai.LignesDuVolet()) != null), bouton);
         return lignes!;
@@ -50,11 +25,11 @@ public class MenusTests
     public void LeBloqueurSeCoupeEtPermetLesPubsDuSite() => Essai.Sur(() =>
     {
         int pages = 0;
-        using var serveur = Servir(c =>
+        using var serveur = Essai.Servir(c =>
         {
             if (c.Request.Url.AbsolutePath != "/") { c.Response.StatusCode = 404; return; }
             Interlocked.Increment(ref pages);
-            Ecrire(c, "<title>Pubs</title><img src=\"http://ads.doubleclick.net/p.png\">");
+            Essai.Ecrire(c, "<title>Pubs</title><img src=\"http://ads.doubleclick.net/p.png\">");
         }, out var adresse);
         var nav = Essai.Ouvrir();
         try
@@ -75,7 +50,7 @@ public class MenusTests
             Assert.Empty(nav.Reglages.PubsPermises);
             var bulle = Essai.Lire<Bulle>(nav, "bulle");
             var zone = Essai.Lire<Rectangle>(bulle, "ZoneAction");
-            Essai.Appeler(bulle, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, zone.X + 2, zone.Y + 2, 0));
+            Essai.Souris(bulle, "Click", new(zone.X + 2, zone.Y + 2));
             Assert.True(Essai.Attendre(() => pages == 2 && !nav.Actif!.Charge));
             Essai.Pomper(300);
             Assert.Equal(avant + 1, Bloquees());
@@ -93,9 +68,9 @@ public class MenusTests
     public void LesTelechargementsMontrentLeurProgres() => Essai.Sur(() =>
     {
         using var lache = new ManualResetEventSlim();
-        using var serveur = Servir(c =>
+        using var serveur = Essai.Servir(c =>
         {
-            if (c.Request.Url.AbsolutePath == "/fini.mp3") { Ecrire(c, "0123456789", "audio/mpeg"); return; }
+            if (c.Request.Url.AbsolutePath == "/fini.mp3") { Essai.Ecrire(c, "0123456789", "audio/mpeg"); return; }
             // Le long fichier attend le test après un bloc de 64 Kio.
             var r = c.Response;
             r.ContentType = "audio/mpeg";
@@ -105,8 +80,7 @@ public class MenusTests
             lache.Wait(10000);
             r.OutputStream.Write(new byte[130000], 0, 130000);
         }, out var adresse);
-        Telechargements().Clear();
-        File.Delete(Path.Combine(Essai.Dossier, "telechargements.json"));
+        Essai.SansTelechargements();
         var nav = Essai.Ouvrir();
         try
         {
@@ -127,19 +101,18 @@ public class MenusTests
         {
             lache.Set();
             Essai.Attendre(() => !UnTel(t => Lu(t, "Etat") == "encours"));
-            foreach (var t in Telechargements()) File.Delete(Lu(t, "Chemin"));
+            foreach (var t in Essai.Telechargements) File.Delete(Lu(t, "Chemin"));
             Essai.Fermer(nav);
         }
     });
 
-    static IList Telechargements() => Essai.Lire<IList>(typeof(Navigateur), "telechargements");
     static string Lu(object t, string champ) => Essai.Lire<string>(t, champ);
-    static bool UnTel(Func<object, bool> test) => Telechargements().Cast<object>().Any(test);
+    static bool UnTel(Func<object, bool> test) => Essai.Telechargements.Cast<object>().Any(test);
 
     [Fact]
     public void LeVpnMontreSonEtatEtSeLance() => Essai.Sur(() =>
     {
-        using var serveur = Servir(c => c.Response.StatusCode = 404, out var adresse);
+        using var serveur = Essai.Servir(c => c.Response.StatusCode = 404, out var adresse);
         var nav = Essai.Ouvrir();
         try
         {
@@ -188,7 +161,7 @@ public class MenusTests
             var boutons = Essai.Lire<List<Bouton>>(nav, "boutonsDePanneau");
             Menu(nav, "boutonOutilsLateraux");
             Essai.Cliquer("Tap tempo");
-            Clic(Assert.Single(boutons, x => (string)x.Tag == "outil:tap-tempo"));
+            Essai.Clic(Assert.Single(boutons, x => (string)x.Tag == "outil:tap-tempo"));
             Assert.Equal("outil:tap-tempo", Essai.Lire<string>(nav, "panneauOuvert"));
             Assert.Equal("Tap tempo", Essai.Lire<Label>(nav, "titreDePanneau").Text);
 

@@ -10,14 +10,6 @@ namespace Garvadex.Tests;
 /// <summary>The window's modes, pop-ups, side panels, shortcuts and updates (issue 12).</summary>
 public class ModesTests
 {
-    static bool Clavier(Control c, Keys touches)
-    {
-        var m = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        return (bool)m.Invoke(c, [new Message(), touches])!;
-    }
-
-    static string Bulle(Navigateur nav) => Essai.Lire<string>(Essai.Lire<Bulle>(nav, "bulle"), "texte");
-
     [Fact]
     public void LaFenetreGardeSaPlaceSaTailleEtSonEtatAgrandi() => Essai.Sur(() =>
     {
@@ -47,15 +39,15 @@ public class ModesTests
         var nav = Essai.Ouvrir();
         try
         {
-            Assert.True(Clavier(nav, Keys.F11));
+            Assert.True(Essai.Clavier(nav, Keys.F11));
             Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
-            Assert.True(Clavier(nav, Keys.Escape));
+            Assert.True(Essai.Clavier(nav, Keys.Escape));
             Assert.Equal(FormBorderStyle.Sizable, nav.FormBorderStyle);
             var c = nav.Actif!.Vue!.CoreWebView2;
             c.PleinEcran(true);
             Assert.True(Essai.Attendre(() => nav.FormBorderStyle == FormBorderStyle.None));
             // Escape leaves only F11's full screen, not the page's.
-            Clavier(nav, Keys.Escape);
+            Essai.Clavier(nav, Keys.Escape);
             Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
             c.PleinEcran(false);
             Assert.True(Essai.Attendre(() => nav.FormBorderStyle == FormBorderStyle.Sizable));
@@ -119,8 +111,8 @@ public class ModesTests
         var nav = Essai.Ouvrir();
         try
         {
-            Assert.True(Clavier(nav, Keys.Alt | Keys.P));
-            Assert.True(Essai.Attendre(() => Bulle(nav) == "Cette vidéo refuse l'image dans l'image."));
+            Assert.True(Essai.Clavier(nav, Keys.Alt | Keys.P));
+            Assert.True(Essai.Attendre(() => Essai.Bulle(nav) == "Cette vidéo refuse l'image dans l'image."));
             Assert.False(Essai.Lire<Bouton>(nav, "boutonPip").Temoin);
         }
         finally { Essai.Fermer(nav); }
@@ -134,24 +126,24 @@ public class ModesTests
         {
             var boutons = Essai.Lire<List<Bouton>>(nav, "boutonsDePanneau");
             var panneau = Essai.Lire<Panel>(nav, "panneau");
-            Essai.Appeler(boutons[0], "OnClick", EventArgs.Empty);
+            Essai.Clic(boutons[0]);
             Assert.True(Essai.Attendre(() => panneau.Width == DA.S(nav, 460)));
             Assert.Equal("cloud", Essai.Lire<string>(nav, "panneauOuvert"));
-            Essai.Appeler(boutons[1], "OnClick", EventArgs.Empty);
+            Essai.Clic(boutons[1]);
             var vues = Essai.Lire<Dictionary<string, WebView2>>(nav, "vuesDePanneau");
             Assert.True(Essai.Attendre(() => vues.TryGetValue("messages", out var v) && v.Visible && !vues["cloud"].Visible));
             // Dragging the edge widens the panel and keeps the width.
             var poignet = panneau.Controls.OfType<Panel>().Single(p => p.Cursor == Cursors.SizeWE);
-            Essai.Appeler(poignet, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 5, 0));
-            Essai.Appeler(poignet, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 102, 5, 0));
-            Essai.Appeler(poignet, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 102, 5, 0));
+            Essai.Souris(poignet, "Down", new(2, 5));
+            Essai.Souris(poignet, "Move", new(102, 5));
+            Essai.Souris(poignet, "Up", new(102, 5));
             Assert.Equal(560, nav.Reglages.PanneauLargeur);
             Assert.Equal(560, Parametres.Lire().PanneauLargeur);
-            Essai.Appeler(Essai.Lire<Bouton>(nav, "ouvrirEnOnglet"), "OnClick", EventArgs.Empty);
+            Essai.Clic(Essai.Lire<Bouton>(nav, "ouvrirEnOnglet"));
             Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Url.StartsWith("https://studio.example/messages")));
             Assert.True(Essai.Attendre(() => panneau.Width == 0));
-            Essai.Appeler(boutons[0], "OnClick", EventArgs.Empty);
-            Essai.Appeler(Essai.Lire<Bouton>(nav, "fermerPanneau"), "OnClick", EventArgs.Empty);
+            Essai.Clic(boutons[0]);
+            Essai.Clic(Essai.Lire<Bouton>(nav, "fermerPanneau"));
             Assert.Null(Essai.Lire<string>(nav, "panneauOuvert"));
         }
         finally { Essai.Fermer(nav); }
@@ -164,54 +156,29 @@ public class ModesTests
         try
         {
             var vue = nav.Actif!.Vue!;
-            Assert.True(Clavier(nav, Keys.Control | Keys.T));
+            Assert.True(Essai.Clavier(nav, Keys.Control | Keys.T));
             Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Actif == nav.Onglets[1]));
-            Assert.True(Clavier(nav, Keys.Control | Keys.D1));
+            Assert.True(Essai.Clavier(nav, Keys.Control | Keys.D1));
             Assert.Same(nav.Onglets[0], nav.Actif);
-            Assert.True(Clavier(nav, Keys.Control | Keys.Shift | Keys.PageDown));
+            Assert.True(Essai.Clavier(nav, Keys.Control | Keys.Shift | Keys.PageDown));
             Assert.Same(nav.Onglets[1], nav.Actif);
-            Assert.True(Clavier(nav, Keys.Control | Keys.J));
+            Assert.True(Essai.Clavier(nav, Keys.Control | Keys.J));
             Assert.True(Essai.Attendre(() => nav.Actif!.Url.StartsWith("https://accueil.garvadex/telechargements.html")));
-            Assert.True(Clavier(nav, Keys.Control | Keys.W));
+            Assert.True(Essai.Clavier(nav, Keys.Control | Keys.W));
             Assert.Equal(2, nav.Onglets.Count);
             // Inside the page's view: F11 through the view's accelerator, Ctrl+H up to the window.
-            Assert.True(Clavier(nav.Actif!.Vue!, Keys.F11));
+            Assert.True(Essai.Clavier(nav.Actif!.Vue!, Keys.F11));
             Assert.Equal(FormBorderStyle.None, nav.FormBorderStyle);
-            Assert.True(Clavier(nav.Actif!.Vue!, Keys.F11));
-            Assert.True(Clavier(nav.Actif!.Vue!, Keys.Control | Keys.H));
+            Assert.True(Essai.Clavier(nav.Actif!.Vue!, Keys.F11));
+            Assert.True(Essai.Clavier(nav.Actif!.Vue!, Keys.Control | Keys.H));
             Assert.True(Essai.Attendre(() => nav.Actif!.Url.StartsWith("https://accueil.garvadex/historique.html")));
         }
         finally { Essai.Fermer(nav); }
     });
 
     /// <summary>A loopback update server: /api/navigateur/version gives the version, /paquet.zip the package.</summary>
-    static HttpListener Serveur(string version, out string adresse)
-    {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        adresse = $"http://127.0.0.1:{port}";
-        var http = new HttpListener();
-        http.Prefixes.Add(adresse + "/");
-        http.Start();
-        Task.Run(() =>
-        {
-            while (http.IsListening)
-            {
-                try
-                {
-                    var ctx = http.GetContext();
-                    var corps = System.Text.Encoding.UTF8.GetBytes(ctx.Request.Url!.AbsolutePath == "/paquet.zip" ? "PK paquet"
-                        : new JsonObject { ["version"] = version, ["paquet"] = "/paquet.zip" }.ToJsonString());
-                    ctx.Response.OutputStream.Write(corps, 0, corps.Length);
-                    ctx.Response.Close();
-                }
-                catch { }
-            }
-        });
-        return http;
-    }
+    static HttpListener Serveur(string version, out string adresse) => Essai.Servir(c => Essai.Ecrire(c, c.Request.Url!.AbsolutePath == "/paquet.zip"
+        ? "PK paquet" : new JsonObject { ["version"] = version, ["paquet"] = "/paquet.zip" }.ToJsonString()), out adresse);
 
     [Fact]
     public void LaMiseAJourTelechargeUnPaquetPlusRecentSeulement() => Essai.Sur(() =>

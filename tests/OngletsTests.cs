@@ -7,11 +7,10 @@ public class OngletsTests
 {
     static List<(object Quoi, Rectangle R)> Places(Control c) => (List<(object Quoi, Rectangle R)>)Essai.Appeler(c, "Disposer")!;
     static Point Centre(Control c, object quoi) { var r = Places(c).First(p => Equals(p.Quoi, quoi)).R; return new(r.X + r.Width / 2, r.Y + r.Height / 2); }
-    static void Souris(Control c, string quoi, Point p, MouseButtons b = MouseButtons.Left) => Essai.Appeler(c, "OnMouse" + quoi, new MouseEventArgs(b, 1, p.X, p.Y, 0));
     static void Clic(Control c, object quoi, MouseButtons b = MouseButtons.Left, Point? ou = null)
     {
         var p = ou ?? Centre(c, quoi);
-        Souris(c, "Down", p, b); Souris(c, "Up", p, b);
+        Essai.Souris(c, "Down", p, b); Essai.Souris(c, "Up", p, b);
         Essai.Pomper(20);
     }
     /// <summary>Right-clicks the item, then clicks that line of the menu it opens.</summary>
@@ -34,14 +33,14 @@ public class OngletsTests
             Assert.Same(pa, nav.Actif);
             // Dragged past the middle of its neighbour, the tab takes its place.
             var r = Places(b).First(p => p.Quoi == nav.Onglets[1]).R;
-            Souris(b, "Down", Centre(b, pa));
-            Souris(b, "Move", new(r.Right - 5, r.Y + 5));
+            Essai.Souris(b, "Down", Centre(b, pa));
+            Essai.Souris(b, "Move", new(r.Right - 5, r.Y + 5));
             Assert.Same(pa, nav.Onglets[1]);
             // Out of the strip it becomes the ghost; dropped inside the window, it stays.
-            Souris(b, "Move", new(r.X, 300));
+            Essai.Souris(b, "Move", new(r.X, 300));
             var f = Essai.Lire<Fantome>(nav, "fantome");
             Assert.True(f.Visible && f.Onglet == pa);
-            Souris(b, "Up", new(r.X, 300));
+            Essai.Souris(b, "Up", new(r.X, 300));
             Assert.False(f.Visible);
             Assert.Equal(2, nav.Onglets.Count);
             // Its close button closes it; Ctrl+Shift+T brings it back at its place.

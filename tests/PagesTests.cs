@@ -1,4 +1,3 @@
-using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -19,58 +18,43 @@ public class PagesTests
         try
         {
             nav = Essai.Ouvrir();
-            if (page != "") Essai.Appeler(nav, "OuvrirInterne", Pages + page);
-            Assert.True(Essai.Attendre(() => nav.Actif?.Vue?.CoreWebView2?.Source.StartsWith(Pages + page) == true && !nav.Actif.Charge));
-            corps(nav, nav.Actif!.Vue!.CoreWebView2);
+            corps(nav, Essai.Interne(nav, page));
         }
         finally { if (nav != null) Essai.Fermer(nav); apres?.Invoke(); }
     });
-
-    // Posts from the page and gives the first reply of that type that fits.
-    static JsonObject Poster(CoreWebView2 c, string json, string type = "etat", Func<JsonObject, bool>? ok = null)
-    {
-        c.MessagesRecus.Clear();
-        c.PosterMessage(json);
-        JsonObject? r = null;
-        Assert.True(Essai.Attendre(() => (r = c.MessagesRecus.Select(m => JsonNode.Parse(m)!.AsObject())
-            .FirstOrDefault(m => (string?)m["type"] == type && ok?.Invoke(m) != false)) != null), json);
-        return r!;
-    }
-
-    static string Bulle(Navigateur nav) => Essai.Lire<string>(Essai.Lire<object>(nav, "bulle"), "texte") ?? "";
 
     [Fact]
     public void ReglagesFondDossierEtMiseAJour() => Avec("parametres.html", (nav, c) =>
     {
         string avant = JsonSerializer.Serialize(nav.Reglages);
-        Poster(c, """{"type":"reglage","cle":"Inconnu","valeur":true}""");
+        Essai.Poster(c, """{"type":"reglage","cle":"Inconnu","valeur":true}""");
         Assert.Equal(avant, JsonSerializer.Serialize(nav.Reglages));
         JsonObject e = null!;
         foreach (var r in """Accent="#3366FF" Moteur="bing" Moteur="aucun" OngletsVerticaux=true BarreFavoris=false BarreLaterale=false""".Split(' ')
             .Concat("""VeilleSecondes=999999 DechargementMinutes=-5 PlafondMemoire=100000 PlafondCpu=250 ModeStudio=true""".Split(' ')))
-            e = Poster(c, $$"""{"type":"reglage","cle":"{{r.Split('=')[0]}}","valeur":{{r.Split('=')[1]}}}""");
+            e = Essai.Poster(c, $$"""{"type":"reglage","cle":"{{r.Split('=')[0]}}","valeur":{{r.Split('=')[1]}}}""");
         Assert.Equal("51, 102, 255", (string?)e["couleurs"]!["acc"]);
         var p = Parametres.Lire();
         Assert.Equal(("#3366ff", "bing", 86400, 0, 65536, 100, true, false, false, true), (p.Accent, p.Moteur, p.VeilleSecondes,
             p.DechargementMinutes, p.PlafondMemoire, p.PlafondCpu, p.OngletsVerticaux, p.BarreFavoris, p.BarreLaterale, p.ModeStudio));
 
-        e = Poster(c, """{"type":"fond","image":"data:image/gif;base64,R0lGODlhAQABAAAAACw="}""");
+        e = Essai.Poster(c, """{"type":"fond","image":"data:image/gif;base64,R0lGODlhAQABAAAAACw="}""");
         Assert.True(File.Exists(Path.Combine(Essai.Dossier, "fichiers", "fond.gif")));
         Assert.StartsWith("https://fichiers.garvadex/fond.gif?v=", (string?)e["ajouts"]!["fond"]);
         c.PosterMessage("""{"type":"fond","image":"data:text/plain;base64,aGVsbG8="}""");
-        Assert.True(Essai.Attendre(() => Bulle(nav).Contains("JPG, PNG, WebP ou GIF")));
+        Assert.True(Essai.Attendre(() => Essai.Bulle(nav).Contains("JPG, PNG, WebP ou GIF")));
 
         // A chosen folder that is gone falls back; choisir false forgets it.
-        string choisi = Directory.CreateDirectory(Path.Combine(Essai.Dossier, "choisi")).FullName, defaut = (string)Poster(c, Etat)["dossierDl"]!;
+        string choisi = Directory.CreateDirectory(Path.Combine(Essai.Dossier, "choisi")).FullName, defaut = (string)Essai.Poster(c, Etat)["dossierDl"]!;
         nav.Reglages.DossierTelechargements = choisi;
-        Assert.Equal(choisi, (string?)Poster(c, Etat)["dossierDl"]);
+        Assert.Equal(choisi, (string?)Essai.Poster(c, Etat)["dossierDl"]);
         Directory.Delete(choisi);
-        Assert.Equal(defaut, (string?)Poster(c, Etat)["dossierDl"]);
+        Assert.Equal(defaut, (string?)Essai.Poster(c, Etat)["dossierDl"]);
         c.Profile.DefaultDownloadFolderPath = choisi;
-        Poster(c, """{"type":"dossierDl","choisir":false}""");
+        Essai.Poster(c, """{"type":"dossierDl","choisir":false}""");
         Assert.Equal((null, defaut), (Parametres.Lire().DossierTelechargements, c.Profile.DefaultDownloadFolderPath));
 
-        Assert.Equal("portable", (string?)Poster(c, """{"type":"miseAJour"}""", "miseAJour")["etat"]);
+        Assert.Equal("portable", (string?)Essai.Poster(c, """{"type":"miseAJour"}""", "miseAJour")["etat"]);
     });
 
     [Fact]
@@ -79,11 +63,11 @@ public class PagesTests
         Historique.Effacer();
         foreach (var u in new[] { "https://chat.fr/", "https://chien.fr/", "https://chat.fr/petit" }) Historique.Ajouter(u, "");
         string[] Adresses(JsonObject h) => h["liste"]!.AsArray().Select(v => (string)v!["u"]!).ToArray();
-        var h = Poster(c, """{"type":"historique","recherche":"chat"}""", "historique");
+        var h = Essai.Poster(c, """{"type":"historique","recherche":"chat"}""", "historique");
         Assert.Equal(new[] { "https://chat.fr/petit", "https://chat.fr/" }, Adresses(h));
-        h = Poster(c, $$"""{"type":"historiqueOublier","t":{{h["liste"]![0]!["t"]}},"u":"https://chat.fr/petit","recherche":"chat"}""", "historique");
+        h = Essai.Poster(c, $$"""{"type":"historiqueOublier","t":{{h["liste"]![0]!["t"]}},"u":"https://chat.fr/petit","recherche":"chat"}""", "historique");
         Assert.Equal(new[] { "https://chat.fr/" }, Adresses(h));
-        Assert.Empty(Adresses(Poster(c, """{"type":"historiqueEffacer"}""", "historique")));
+        Assert.Empty(Adresses(Essai.Poster(c, """{"type":"historiqueEffacer"}""", "historique")));
     });
 
     [Fact]
@@ -98,48 +82,40 @@ public class PagesTests
         Environment.SetEnvironmentVariable("LOCALAPPDATA", local);
         Avec("parametres.html", (nav, c) =>
         {
-            Assert.True(Essai.Attendre(() => Bulle(nav).StartsWith("Tu viens de Chrome ?")));
-            var id = Poster(c, Etat)["imports"]![0]!["id"];
-            JsonArray Dossier() => Poster(c, $$"""{"type":"importer","id":"{{id}}"}""")["raccourcis"]!.AsArray()
+            Assert.True(Essai.Attendre(() => Essai.Bulle(nav).StartsWith("Tu viens de Chrome ?")));
+            var id = Essai.Poster(c, Etat)["imports"]![0]!["id"];
+            JsonArray Dossier() => Essai.Poster(c, $$"""{"type":"importer","id":"{{id}}"}""")["raccourcis"]!.AsArray()
                 .Single(x => (string?)x!["nom"] == "Favoris Chrome")!["elements"]!.AsArray();
             Assert.Equal(2, Dossier().Count);
             Favoris("un", "deux", "trois");
             Assert.Equal(new[] { "un", "deux", "trois" }, Dossier().Select(x => (string?)x!["nom"]));
-            Assert.Equal("1 favori repris de Chrome.", Bulle(nav));
+            Assert.Equal("1 favori repris de Chrome.", Essai.Bulle(nav));
             Essai.Appeler(nav, "ProposerImport"); // once only
-            Assert.Equal("1 favori repris de Chrome.", Bulle(nav));
+            Assert.Equal("1 favori repris de Chrome.", Essai.Bulle(nav));
         }, () => Environment.SetEnvironmentVariable("LOCALAPPDATA", avant));
     }
 
     [Fact]
     public void CommandesDeLaPageDesTelechargements() => Avec("telechargements.html", (nav, c) =>
     {
-        Essai.Lire<System.Collections.IList>(typeof(Navigateur), "telechargements").Clear();
-        File.Delete(Path.Combine(Essai.Dossier, "telechargements.json"));
-        var libre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        libre.Start();
-        string lent = $"http://127.0.0.1:{((IPEndPoint)libre.LocalEndpoint).Port}/";
-        libre.Stop();
+        Essai.SansTelechargements();
         var fin = new ManualResetEventSlim();
-        var serveur = new HttpListener { Prefixes = { lent } };
-        serveur.Start();
         // Half the file, then nothing until the test ends: the download keeps running.
-        Task.Run(() =>
+        using var serveur = Essai.Servir(x =>
         {
-            var r = serveur.GetContext().Response;
+            var r = x.Response;
             (r.ContentType, r.ContentLength64) = ("application/zip", 2000);
             r.OutputStream.Write(new byte[1000], 0, 1000);
             r.OutputStream.Flush();
             fin.Wait(15000);
-            serveur.Close();
-        });
+        }, out var lent);
         nav.Reglages.DossierTelechargements = Directory.CreateDirectory(Path.Combine(Essai.Dossier, "dl")).FullName;
         Essai.Appeler(nav, "AppliquerDossierTelechargements");
         var accueil = nav.Onglets[0].Vue!.CoreWebView2;
         string? Dl(JsonObject l, string nom) => (string?)l["liste"]!.AsArray().FirstOrDefault(d => (string?)d!["nom"] == nom)?["etat"];
         JsonNode? id = 0;
         JsonObject Liste(string type, string nom, string? etat, string plus = "") =>
-            Poster(c, $$"""{"type":"{{type}}","id":{{id}}{{plus}}}""", "telechargements", l => Dl(l, nom) == etat);
+            Essai.Poster(c, $$"""{"type":"{{type}}","id":{{id}}{{plus}}}""", "telechargements", l => Dl(l, nom) == etat);
         accueil.Navigate(Essai.Page("petit.zip", ""));
         Liste("telechargements", "petit.zip", "fini");
         accueil.Navigate(lent + "lent.zip");
@@ -165,9 +141,9 @@ public class PagesTests
         }
         Cookies("""[{"name":"SID","value":"x","domain":"www.google.com","path":"/"}]""");
         nav.Reglages.GoogleAvatar = "https://moi.example/a.png"; // LireAvatar then stays offline
-        Assert.True((bool)Poster(c, Etat)["google"]!);
+        Assert.True((bool)Essai.Poster(c, Etat)["google"]!);
         Cookies("[]");
-        Assert.False((bool)Poster(c, Etat)["google"]!);
+        Assert.False((bool)Essai.Poster(c, Etat)["google"]!);
 
         string page = Essai.Page("trouve.html", ""), video = Essai.Page("videos/clip.mp4", "");
         c.PosterMessage(JsonSerializer.Serialize(" " + page + " "));
