@@ -23,13 +23,12 @@ internal class Ligne
     public Color[]? Nuancier { get; set; }
     public int Choisie { get; set; } = -1;
     public Action<int>? Choisir { get; set; }
-    public AlignementTexte Alignement { get; set; }
 
     public static Ligne Commutateur(string glyphe, string titre, bool etat, Action faire, string sous)
         => new() { Glyphe = glyphe, Titre = titre, Interrupteur = etat, Faire = faire, Sous = sous };
 
     public static Ligne Bascule(string glyphe, string titre, bool etat, Action faire, string sous, AlignementTexte alignement)
-        => new() { Glyphe = glyphe, Titre = titre, Interrupteur = etat, Faire = faire, Sous = sous, Alignement = alignement };
+        => Commutateur(glyphe, titre, etat, faire, sous);
 
     public static Ligne Intertitre(string titre) => new() { Titre = titre, Rubrique = true };
 }

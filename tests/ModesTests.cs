@@ -139,6 +139,8 @@ public class ModesTests
             Essai.Souris(poignet, "Up", new(102, 5));
             Assert.Equal(560, nav.Reglages.PanneauLargeur);
             Assert.Equal(560, Parametres.Lire().PanneauLargeur);
+            // The panel's page goes to the tab once its address is known (here, when its fetch fails).
+            Assert.True(Essai.Attendre(() => vues["messages"].CoreWebView2?.Source.StartsWith("https://studio.example/messages") == true, 15000));
             Essai.Clic(Essai.Lire<Bouton>(nav, "ouvrirEnOnglet"));
             Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Url.StartsWith("https://studio.example/messages")));
             Assert.True(Essai.Attendre(() => panneau.Width == 0));

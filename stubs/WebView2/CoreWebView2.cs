@@ -126,7 +126,6 @@ public class CoreWebView2
                 html = await new StreamReader(c.Flux, enc, true).ReadToEndAsync();
             }
             if (!Actuel()) return;
-            courant = null;
             if (vs) { Valider(url, adresse, cible, true); return; }
             var titre = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             string source = c.Adresse.AbsoluteUri;
@@ -140,7 +139,6 @@ public class CoreWebView2
         }
         catch (Exception) when (Actuel())
         {
-            courant = null;
             Valider(url, "", cible, false);
         }
         catch { }
@@ -154,7 +152,7 @@ public class CoreWebView2
     // Commits a load: address, title, history, then the events.
     void Valider(string source, string titre, int cible, bool ok)
     {
-        if (courant != null) courant = null;
+        courant = null;
         Source = source; DocumentTitle = titre;
         if (cible >= 0 && cible < historique.Count) historique[position = cible] = source;
         else
@@ -230,7 +228,7 @@ public class CoreWebView2
             if (auth && defi != null && Regex.IsMatch(defi, @"\bBasic\b", RegexOptions.IgnoreCase) && essais.Add(code))
             {
                 // A proxy's challenge names the proxy, as WebView2 does, not the page.
-                var a = new CoreWebView2BasicAuthenticationRequestedEventArgs(code == 407 && Environment.Proxy != null ? Environment.Proxy.Address.AbsoluteUri : u.AbsoluteUri, defi);
+                var a = new CoreWebView2BasicAuthenticationRequestedEventArgs(code == 407 && Environment.Proxy != null ? Environment.Proxy.Address.AbsoluteUri : u.AbsoluteUri);
                 Lever(BasicAuthenticationRequested, a);
                 await a.Attendre();
                 jeton.ThrowIfCancellationRequested();

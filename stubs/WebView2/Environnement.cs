@@ -38,7 +38,7 @@ public class CoreWebView2Environment
     public CoreWebView2ControllerOptions CreateCoreWebView2ControllerOptions() => new();
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase, string Headers)
-        => new(Content, StatusCode, ReasonPhrase, Headers);
+        => new(Content, StatusCode, Headers);
 
     // No browser process runs behind the stand-in.
     public IReadOnlyList<CoreWebView2ProcessInfo> GetProcessInfos() => [];

@@ -53,9 +53,8 @@ public class CoreWebView2BasicAuthenticationResponse
 public class CoreWebView2BasicAuthenticationRequestedEventArgs : EventArgs
 {
     readonly Reports reports = new();
-    internal CoreWebView2BasicAuthenticationRequestedEventArgs(string uri, string defi) { Uri = uri; Challenge = defi; }
+    internal CoreWebView2BasicAuthenticationRequestedEventArgs(string uri) => Uri = uri;
     public string Uri { get; }
-    public string Challenge { get; }
     public CoreWebView2BasicAuthenticationResponse Response { get; } = new();
     public bool Cancel { get; set; }
     public CoreWebView2Deferral GetDeferral() => reports.Nouveau();
@@ -123,18 +122,16 @@ public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
 {
     internal CoreWebView2WebResourceRequestedEventArgs(string uri) => Request = new(uri);
     public CoreWebView2WebResourceRequest Request { get; }
-    public CoreWebView2WebResourceContext ResourceContext => CoreWebView2WebResourceContext.All;
     public CoreWebView2WebResourceResponse Response { get; set; }
 }
 
 public class CoreWebView2WebResourceResponse
 {
     readonly string entetes;
-    internal CoreWebView2WebResourceResponse(Stream contenu, int statut, string raison, string entetes)
-    { Content = contenu; StatusCode = statut; ReasonPhrase = raison ?? ""; this.entetes = entetes ?? ""; }
+    internal CoreWebView2WebResourceResponse(Stream contenu, int statut, string entetes)
+    { Content = contenu; StatusCode = statut; this.entetes = entetes ?? ""; }
     public Stream Content { get; }
     public int StatusCode { get; }
-    public string ReasonPhrase { get; }
     // Headers come as "Name: value" lines.
     internal string? Entete(string nom) => entetes.Split('\n').Select(l => l.Split([':'], 2))
         .FirstOrDefault(p => p.Length == 2 && p[0].Trim().Equals(nom, StringComparison.OrdinalIgnoreCase))?[1].Trim();
