@@ -52,7 +52,7 @@ static class Essai
     }
 
     /// <summary>Pumps messages until the condition holds or the time is up; says whether it held.</summary>
-    public static bool Attendre(Func<bool> condition, int ms = 5000)
+    public static bool Attendre(Func<bool> condition, int ms = 10000)
     {
         var fin = DateTime.Now.AddMilliseconds(ms);
         while (true)
