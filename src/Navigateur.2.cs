@@ -426,7 +426,7 @@ internal sealed partial class Navigateur : Form
         {
             // Both keys move the focus away, so the LostFocus handler below is what ends the edit.
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; fini = true; t.Parent?.Focus(); }
-            else if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; fini = true; t.Parent?.Focus(); }
+            else if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; fini = true; t.Text = gr.Nom; t.Parent?.Focus(); }
         };
         t.LostFocus += (_, _) =>
         {

@@ -154,16 +154,16 @@ sealed partial class Navigateur : Form
         panneau.Controls.Add(teteDePanneau);
         var poignet = new Panel { Dock = DockStyle.Right, Width = DA.S(this, 6), Cursor = Cursors.SizeWE, BackColor = DA.Filet };
         // Holds the X offset where the left button grabbed the handle, or -1 when no drag is in
-        // progress.
-        int tirage = -1;
-        poignet.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) tirage = e.X; };
+        // progress, and the panel's width at that press.
+        int tirage = -1, largeurAuDepart = 0;
+        poignet.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { tirage = e.X; largeurAuDepart = panneau.Width; } };
         poignet.MouseMove += (_, e) =>
         {
             if (tirage < 0 || e.Button != MouseButtons.Left) return;
             // The width stays between 320 and the window width minus 420, both scaled. Math.Max
             // keeps the upper bound from dropping below the lower one in a narrow window, where
             // Math.Clamp would throw.
-            int l = Math.Clamp(panneau.Width + e.X - tirage,
+            int l = Math.Clamp(largeurAuDepart + e.X - tirage,
                 DA.S(this, 320), Math.Max(DA.S(this, 320), ClientSize.Width - DA.S(this, 420)));
             panneau.Width = l; panneauLargeur = l;
         };
@@ -363,7 +363,7 @@ sealed partial class Navigateur : Form
         switch (cle)
         {
             case "ModeStudio": Reglages.ModeStudio = (bool?)valeur == true; MajStudio(); break;
-            case "Bloqueur": Reglages.Bloqueur = (bool?)valeur == true; break;
+            case "Bloqueur": Reglages.Bloqueur = (bool?)valeur == true; MontrerBloqueur(); break;
             case "PlafondMemoire": Reglages.PlafondMemoire = Math.Clamp((int?)valeur ?? 0, 0, 65536); break;
             case "PlafondCpu": Reglages.PlafondCpu = Math.Clamp((int?)valeur ?? 0, 0, 100); break;
             case "Extensions":

@@ -132,13 +132,13 @@ public class ModesTests
             Essai.Clic(boutons[1]);
             var vues = Essai.Lire<Dictionary<string, WebView2>>(nav, "vuesDePanneau");
             Assert.True(Essai.Attendre(() => vues.TryGetValue("messages", out var v) && v.Visible && !vues["cloud"].Visible));
-            // Dragging the edge widens the panel and keeps the width.
+            // Dragging the edge widens the panel by the distance dragged and keeps the width.
             var poignet = panneau.Controls.OfType<Panel>().Single(p => p.Cursor == Cursors.SizeWE);
             Essai.Souris(poignet, "Down", new(2, 5));
-            Essai.Souris(poignet, "Move", new(102, 5));
-            Essai.Souris(poignet, "Up", new(102, 5));
-            Assert.Equal(560, nav.Reglages.PanneauLargeur);
-            Assert.Equal(560, Parametres.Lire().PanneauLargeur);
+            foreach (int x in new[] { 23, 53, 83 }) Essai.Souris(poignet, "Move", new(x, 5));
+            Essai.Souris(poignet, "Up", new(83, 5));
+            Assert.Equal(541, nav.Reglages.PanneauLargeur);
+            Assert.Equal(541, Parametres.Lire().PanneauLargeur);
             // The panel's page goes to the tab once its address is known (here, when its fetch fails).
             Assert.True(Essai.Attendre(() => vues["messages"].CoreWebView2?.Source.StartsWith("https://studio.example/messages") == true, 15000));
             Essai.Clic(Essai.Lire<Bouton>(nav, "ouvrirEnOnglet"));

@@ -71,7 +71,15 @@ public class OngletsTests
             var t = b.Controls.OfType<TextBox>().Single();
             t.Text = "Travail";
             Essai.Touche(t, Keys.Enter);
-            Assert.True(Essai.Attendre(() => g.Nom == "Travail"));
+            Assert.True(Essai.Attendre(() => g.Nom == "Travail" && !b.Controls.OfType<TextBox>().Any()));
+            // Escape abandons a rename.
+            Menu(b, g, "Renommer le groupe");
+            Assert.True(Essai.Attendre(() => b.Controls.OfType<TextBox>().Any()));
+            t = b.Controls.OfType<TextBox>().Single();
+            t.Text = "Zut";
+            Essai.Touche(t, Keys.Escape);
+            Assert.True(Essai.Attendre(() => !b.Controls.OfType<TextBox>().Any()));
+            Assert.Equal("Travail", g.Nom);
             Menu(b, pb, "Travail");
             Assert.Same(g, pb.Groupe);
             // Group menu, from the chip: colour, fold and unfold, a new tab inside.

@@ -34,6 +34,11 @@ public class PagesTests
             .Concat("""VeilleSecondes=999999 DechargementMinutes=-5 PlafondMemoire=100000 PlafondCpu=250 ModeStudio=true""".Split(' ')))
             e = Essai.Poster(c, $$"""{"type":"reglage","cle":"{{r.Split('=')[0]}}","valeur":{{r.Split('=')[1]}}}""");
         Assert.Equal("51, 102, 255", (string?)e["couleurs"]!["acc"]);
+        // The bar's blocker button follows at once.
+        var bloqueur = Essai.Lire<Bouton>(nav, "boutonBloqueur");
+        Assert.Equal("Bloqueur de pubs : actif", bloqueur.Aide);
+        Essai.Poster(c, """{"type":"reglage","cle":"Bloqueur","valeur":false}""");
+        Assert.Equal("Bloqueur de pubs : éteint", bloqueur.Aide);
         var p = Parametres.Lire();
         Assert.Equal(("#3366ff", "bing", 86400, 0, 65536, 100, true, false, false, true), (p.Accent, p.Moteur, p.VeilleSecondes,
             p.DechargementMinutes, p.PlafondMemoire, p.PlafondCpu, p.OngletsVerticaux, p.BarreFavoris, p.BarreLaterale, p.ModeStudio));
