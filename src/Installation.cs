@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 
@@ -35,11 +36,14 @@ internal static class Installation
     }
 
     /// <summary>
-    /// Demande au serveur la dernière version ; plus récente, son paquet est téléchargé dans le
-    /// dossier des données et sa version rendue, sinon null. Un échec lève une exception.
+    /// Demande au serveur la dernière version ; plus récente, son paquet (un zip du dossier du
+    /// programme) est téléchargé dans le dossier des données, posé sur le dossier du programme pour
+    /// le prochain lancement, et sa version rendue, sinon null. Un échec lève une exception.
     /// </summary>
     public static async Task<string?> MettreAJour()
     {
+        // Les fichiers qu'une mise à jour précédente a mis de côté ne servent plus.
+        foreach (var ancien in Directory.GetFiles(Dossier, "*.ancien", SearchOption.AllDirectories)) File.Delete(ancien);
         var serveur = new Uri(Parametres.Lire().Serveur.TrimEnd('/') + "/");
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         var reponse = JsonNode.Parse(await http.GetStringAsync(new Uri(serveur, "api/navigateur/version")))!;
@@ -49,6 +53,16 @@ internal static class Installation
         var fichier = Path.Combine(Parametres.Dossier, "mise-a-jour", Path.GetFileName(paquet.LocalPath));
         Directory.CreateDirectory(Path.GetDirectoryName(fichier)!);
         File.WriteAllBytes(fichier, await http.GetByteArrayAsync(paquet));
+        // Un fichier du programme qui tourne ne peut pas être écrasé, mais il peut être renommé :
+        // chaque fichier remplacé est d'abord mis de côté.
+        using (var zip = ZipFile.OpenRead(fichier))
+            foreach (var entree in zip.Entries.Where(e => e.Name != ""))
+            {
+                var cible = Path.Combine(Dossier, entree.FullName);
+                Directory.CreateDirectory(Path.GetDirectoryName(cible)!);
+                if (File.Exists(cible)) File.Move(cible, cible + ".ancien");
+                entree.ExtractToFile(cible);
+            }
         return version;
     }
 }

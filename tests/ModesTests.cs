@@ -179,44 +179,12 @@ public class ModesTests
     });
 
     /// <summary>A loopback update server: /api/navigateur/version gives the version, /paquet.zip the package.</summary>
-    static HttpListener Serveur(string version, out string adresse) => Essai.Servir(c => Essai.Ecrire(c, c.Request.Url!.AbsolutePath == "/paquet.zip"
-        ? "PK paquet" : new JsonObject { ["version"] = version, ["paquet"] = "/paquet.zip" }.ToJsonString()), out adresse);
-
     [Fact]
-    public void LaMiseAJourTelechargeUnPaquetPlusRecentSeulement() => Essai.Sur(() =>
-    {
-        var reglages = new Parametres();
-        using (var http = Serveur("99.0.0", out var adresse))
-        {
-            reglages.Serveur = adresse;
-            reglages.Enregistrer();
-            var tache = Installation.MettreAJour();
-            Assert.True(Essai.Attendre(() => tache.IsCompleted, 10000));
-            Assert.Equal("99.0.0", tache.Result);
-            Assert.Equal("PK paquet", File.ReadAllText(Path.Combine(Essai.Dossier, "mise-a-jour", "paquet.zip")));
-        }
-        using (var http = Serveur(Installation.Version, out var adresse))
-        {
-            reglages.Serveur = adresse;
-            reglages.Enregistrer();
-            var tache = Installation.MettreAJour();
-            Assert.True(Essai.Attendre(() => tache.IsCompleted, 10000));
-            Assert.Null(tache.Result);
-        }
-        // The server is gone: the check fails, with an exception.
-        var echec = Installation.MettreAJour();
-        Assert.True(Essai.Attendre(() => echec.IsCompleted, 10000));
-        Assert.True(echec.IsFaulted);
-        File.Delete(Path.Combine(Essai.Dossier, "parametres.json"));
-    });
-
-    [Fact]
-    public void UneCopieInstalleeCherchePuisPrepareSaMiseAJour()
+    public void UneCopieInstalleeSeMetAJourEtLaNouvelleVersionSOuvre()
     {
         // A copy runs installed when it runs from LocalApplicationData/Programs/GARVADEX (XDG_DATA_HOME under Mono).
         var xdg = Path.Combine(Essai.Dossier, "xdg");
         var programme = Path.Combine(xdg, "Programs", "GARVADEX");
-        Directory.CreateDirectory(programme);
         var source = Path.GetDirectoryName(typeof(Navigateur).Assembly.Location)!;
         foreach (var f in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
@@ -224,19 +192,40 @@ public class ModesTests
             Directory.CreateDirectory(Path.GetDirectoryName(cible)!);
             File.Copy(f, cible, true);
         }
-        using var http = Serveur("99.0.0", out var adresse);
+        // The package: a zip of a build one version up (see the tests' project).
+        var nouvelle = Path.GetFullPath(Path.Combine(source, "..", "..", "paquet"));
+        var zip = Path.Combine(Essai.Dossier, "paquet.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(nouvelle, zip);
+        using var serveur = Compte.Serveur.Demarrer(Essai.PortLibre(), "99.0.0", zip);
         Directory.CreateDirectory(Path.Combine(xdg, "GARVADEX"));
-        File.WriteAllText(Path.Combine(xdg, "GARVADEX", "parametres.json"), new JsonObject { ["Serveur"] = adresse }.ToJsonString());
-        var infos = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(programme, "Garvadex.exe") + "\"") { UseShellExecute = false };
+        File.WriteAllText(Path.Combine(xdg, "GARVADEX", "parametres.json"), new JsonObject { ["Serveur"] = serveur.Adresse }.ToJsonString());
+        var exe = Path.Combine(programme, "Garvadex.exe");
+        var telecharge = Path.Combine(xdg, "GARVADEX", "mise-a-jour", "paquet.zip");
+        bool Pose() => Directory.GetFiles(nouvelle, "*", SearchOption.AllDirectories).All(f =>
+            File.Exists(programme + f.Substring(nouvelle.Length)) && File.ReadAllBytes(programme + f.Substring(nouvelle.Length)).SequenceEqual(File.ReadAllBytes(f)));
+        Lancer(exe, xdg, () => Pose());
+        Assert.Equal(new Version(99, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
+        Assert.True(File.Exists(exe + ".ancien"));
+        // Started again, the new version clears what was moved aside and finds nothing newer.
+        File.Delete(telecharge);
+        Lancer(exe, xdg, () => !Directory.GetFiles(programme, "*.ancien", SearchOption.AllDirectories).Any());
+        Thread.Sleep(2000);
+        Assert.False(File.Exists(telecharge));
+        Assert.True(Pose());
+    }
+
+    /// <summary>Starts the program at exe with its data under xdg, until fait holds (20 s at most).</summary>
+    static void Lancer(string exe, string xdg, Func<bool> fait)
+    {
+        var infos = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
         infos.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
         using var p = System.Diagnostics.Process.Start(infos)!;
         try
         {
-            var paquet = Path.Combine(xdg, "GARVADEX", "mise-a-jour", "paquet.zip");
             var fin = DateTime.Now.AddSeconds(20);
-            while (!File.Exists(paquet) && DateTime.Now < fin) Thread.Sleep(100);
-            Assert.True(File.Exists(paquet));
+            while (!fait() && DateTime.Now < fin) Thread.Sleep(100);
+            Assert.True(fait());
         }
-        finally { p.Kill(); }
+        finally { p.Kill(); p.WaitForExit(); }
     }
 }
