@@ -20,7 +20,6 @@ internal static class Program
         // (none: it opens a new tab) and ends here.
         if (!prive && !nouvelle && Instance.Autres().Any(pid => Instance.Envoyer(pid, string.Join("\n", adresses)))) return;
 
-        Application.ThreadException += (_, e) => Noter(e.Exception);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         var nav = new Navigateur(adresses) { Prive = prive, Secondaire = prive || nouvelle };

@@ -18,39 +18,18 @@ public class CompteTests
     static string attendu = "-";
     static readonly List<string> recus = [];
 
-    static int Port(TcpListener l) => ((IPEndPoint)l.LocalEndpoint).Port;
-
-    // A raw loopback listener: /effacer deletes the sign-in cookie; as the relay, site.exemple answers
+    // A raw loopback relay: /effacer deletes the sign-in cookie; as the relay, site.exemple answers
     // 401, anything else 407 until the relay's credentials come.
-    static TcpListener Relais()
+    static TcpListener Relais(out string adresse) => Essai.Relais(tete =>
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                TcpClient c;
-                try { c = await l.AcceptTcpClientAsync(); } catch { return; }
-                using (c)
-                {
-                    var flux = c.GetStream();
-                    var lu = new StreamReader(flux);
-                    string tete = "";
-                    for (string? ligne; (ligne = lu.ReadLine()) is { Length: > 0 };) tete += ligne + "\n";
-                    if (tete.Contains("site.exemple")) lock (recus) recus.Add(tete);
-                    string r = tete.Contains("/effacer") ? "200 OK\r\nSet-Cookie: jeton=; Max-Age=0; Path=/"
-                        : tete.Contains("site.exemple") ? "401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"site\""
-                        : tete.Contains("Proxy-Authorization: " + attendu) ? "200 OK"
-                        : "407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"GARVADEX\"";
-                    string corps = $"<title>{r.Substring(0, 3)}</title>";
-                    var b = Encoding.UTF8.GetBytes($"HTTP/1.1 {r}\r\nContent-Type: text/html\r\nContent-Length: {corps.Length}\r\nConnection: close\r\n\r\n{corps}");
-                    flux.Write(b, 0, b.Length);
-                }
-            }
-        });
-        return l;
-    }
+        if (tete.Contains("site.exemple")) lock (recus) recus.Add(tete);
+        string r = tete.Contains("/effacer") ? "200 OK\r\nSet-Cookie: jeton=; Max-Age=0; Path=/"
+            : tete.Contains("site.exemple") ? "401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"site\""
+            : tete.Contains("Proxy-Authorization: " + attendu) ? "200 OK"
+            : "407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"GARVADEX\"";
+        string corps = $"<title>{r.Substring(0, 3)}</title>";
+        return $"HTTP/1.1 {r}\r\nContent-Type: text/html\r\nContent-Length: {corps.Length}\r\nConnection: close\r\n\r\n{corps}";
+    }, out adresse);
 
     static Navigateur Ouvrir(Serveur s)
     {
@@ -92,13 +71,13 @@ public class CompteTests
     [Fact]
     public void LeProfilSuitLeCompte() => Essai.Sur(() =>
     {
-        var relais = Relais();
+        var relais = Relais(out var adresseRelais);
         int port = Essai.PortLibre();
         var s = Serveur.Demarrer(port, "1.0.0", "");
         var nav = Ouvrir(s);
         try
         {
-            Aller(nav, $"http://127.0.0.1:{Port(relais)}/effacer", "200");
+            Aller(nav, $"http://{adresseRelais}/effacer", "200");
             Essai.Attendre(nav, "Changer", "Synchro", JsonValue.Create(true));
             Assert.StartsWith("Connecte-toi", Essai.Lire<string>(nav, "synchroEtat"));
 
@@ -136,8 +115,7 @@ public class CompteTests
     [Fact]
     public void LeVpnPasseParLeRelaisDuCompte() => Essai.Sur(() =>
     {
-        var relais = Relais();
-        string adresseRelais = "127.0.0.1:" + Port(relais);
+        var relais = Relais(out var adresseRelais);
         int port = Essai.PortLibre();
         var s = Serveur.Demarrer(port, "1.0.0", "", adresseRelais);
         var nav = Ouvrir(s);

@@ -169,6 +169,35 @@ static class Essai
         return l;
     }
 
+    /// <summary>A raw loopback relay at adresse (host:port): each request's head (its lines, each ending in \n) gets
+    /// the whole answer that repondre gives, then the connection closes. Stopping the listener ends it.</summary>
+    public static TcpListener Relais(Func<string, string> repondre, out string adresse)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        adresse = "127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = await l.AcceptTcpClientAsync(); } catch { return; }
+                using (c)
+                {
+                    var lu = new StreamReader(c.GetStream());
+                    string tete = "";
+                    for (string? ligne; (ligne = lu.ReadLine()) is { Length: > 0 };) tete += ligne + "\n";
+                    var b = System.Text.Encoding.UTF8.GetBytes(repondre(tete));
+                    c.GetStream().Write(b, 0, b.Length);
+                }
+            }
+        });
+        return l;
+    }
+
+    /// <summary>A relay's refusal.</summary>
+    public const string Refus = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+
     /// <summary>Writes a text answer.</summary>
     public static void Ecrire(HttpListenerContext c, string texte, string type = "text/html")
     {

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -62,11 +60,19 @@ public class ExtensionsTests
     [Fact]
     public void UnLienDuStore() => Avec((nav, c) =>
     {
-        Poster(c, """{"type":"extStore","lien":"https://chromewebstore.google.com/category/extensions"}""");
+        Poster(c, """{"type":"extStore","lien":"https://chromewebstore.google.com/detail/x"}""");
         Assert.StartsWith("Colle le lien d'une extension", Essai.Bulle(nav));
-        // No name server here knows clients2.google.com: the download fails at once.
-        Poster(c, $$"""{"type":"extStore","lien":"https://chromewebstore.google.com/detail/x/{{A}}"}""");
-        Assert.Equal("Cette extension n'a pas pu être téléchargée.", Essai.Bulle(nav));
+        // The download goes through a loopback relay (https_proxy, which HttpClient follows) that refuses it.
+        string? demande = null;
+        var relais = Essai.Relais(t => { demande = t.Split('\n')[0]; return Essai.Refus; }, out var adresse);
+        Environment.SetEnvironmentVariable("https_proxy", "http://" + adresse);
+        try
+        {
+            Poster(c, $$"""{"type":"extStore","lien":"https://chromewebstore.google.com/detail/x/{{A}}"}""");
+            Assert.Equal("Cette extension n'a pas pu être téléchargée.", Essai.Bulle(nav));
+            Assert.Equal("CONNECT clients2.google.com:443 HTTP/1.1", demande);
+        }
+        finally { Environment.SetEnvironmentVariable("https_proxy", null); relais.Stop(); }
     });
 
     [Fact]
@@ -107,20 +113,11 @@ public class ExtensionsTests
     public void UnCrxEnInvalidVaAuStore() => Avec((nav, c) =>
     {
         // A .invalid name resolves nowhere: only a relay reaches it, here one on loopback.
-        var relais = new TcpListener(IPAddress.Loopback, 0);
-        relais.Start();
         string? demande = null;
-        Task.Run(() =>
-        {
-            using var t = relais.AcceptTcpClient();
-            var lu = new StreamReader(t.GetStream());
-            demande = lu.ReadLine();
-            while (lu.ReadLine() is { Length: > 0 }) { }
-            new StreamWriter(t.GetStream()) { AutoFlush = true }.Write("HTTP/1.1 200 OK\r\nContent-Type: application/x-chrome-extension\r\nContent-Length: 4\r\n\r\nCr24");
-        });
+        var relais = Essai.Relais(t => { demande = t.Split('\n')[0]; return "HTTP/1.1 200 OK\r\nContent-Type: application/x-chrome-extension\r\nContent-Length: 4\r\n\r\nCr24"; }, out var adresse);
         try
         {
-            Essai.Attendre(nav, "Relancer", "127.0.0.1:" + ((IPEndPoint)relais.LocalEndpoint).Port);
+            Essai.Attendre(nav, "Relancer", adresse);
             Assert.True(Essai.Attendre(() => nav.Actif?.Vue?.CoreWebView2 != null && !nav.Actif.Charge));
             c = nav.Actif!.Vue!.CoreWebView2;
             c.Navigate($"http://magasin.invalid/{B}.crx");

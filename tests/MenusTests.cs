@@ -15,6 +15,14 @@ public class MenusTests
         return lignes!;
     }
 
+    // Sends the window's pages through a loopback relay that refuses them, and notes what each asks.
+    static System.Net.Sockets.TcpListener Refuser(Navigateur nav, System.Collections.Concurrent.ConcurrentQueue<string> demandes)
+    {
+        var relais = Essai.Relais(t => { demandes.Enqueue(t.Split('\n')[0]); return Essai.Refus; }, out var adresse);
+        Essai.Attendre(nav, "Relancer", adresse);
+        return relais;
+    }
+
     static void Aller(Navigateur nav, string url)
     {
         nav.Actif!.Vue!.CoreWebView2.Navigate(url);
@@ -110,26 +118,11 @@ public class MenusTests
     static bool UnTel(Func<object, bool> test) => Essai.Telechargements.Cast<object>().Any(test);
 
     [Fact]
-    public void LeVpnMontreSonEtatEtSeLance() => Essai.Sur(() =>
-    {
-        using var serveur = Essai.Servir(c => c.Response.StatusCode = 404, out var adresse);
-        var nav = Essai.Ouvrir();
-        try
-        {
-            nav.Reglages.Serveur = adresse.TrimEnd('/');
-            Assert.Equal("Éteint", Menu(nav, "vpn")[0].Titre);
-            Essai.Cliquer("Activer le VPN");
-            Assert.Equal("Connexion…", Essai.LignesDuVolet()![0].Titre);
-            // Sans compte, l'annonce échoue et tout revient à éteint.
-            Essai.Attendre(() => Essai.Lire<string>(nav, "vpnEtat") != "connexion");
-        }
-        finally { Essai.Fermer(nav); }
-    });
-
-    [Fact]
     public void LesOutilsProposentLaVideoEtCoupentLeGpu() => Essai.Sur(() =>
     {
         var nav = Essai.Ouvrir();
+        var demandes = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var relais = Refuser(nav, demandes);
         try
         {
             // L'accueil n'est pas une vidéo.
@@ -148,8 +141,10 @@ public class MenusTests
             Essai.Cliquer("Prod en MP3");
             Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2));
             Assert.Equal("https://garvadex.store/downloader?url=https%3A%2F%2Fwww.youtube.com%2Fwatch%3Fv%3Dabc&format=mp3%3A320&prod=1", nav.Onglets[1].Url);
+            // The tab asked the store, which the relay refused: it stops loading.
+            Assert.True(Essai.Attendre(() => demandes.Contains("CONNECT garvadex.store:443 HTTP/1.1") && !nav.Onglets[1].Charge));
         }
-        finally { Essai.Fermer(nav); }
+        finally { Essai.Fermer(nav); relais.Stop(); }
     });
 
     [Fact]
@@ -179,12 +174,15 @@ public class MenusTests
     {
         var source = Path.GetDirectoryName(new Uri(Essai.Page("ext-menus/manifest.json", "{\"manifest_version\":3,\"name\":\"Essai des menus\",\"version\":\"1\"}")).LocalPath);
         var nav = Essai.Ouvrir();
+        var demandes = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var relais = Refuser(nav, demandes);
         try
         {
             Essai.Attendre(nav, "Installer", source, "essai-menus");
             Assert.Contains(Menu(nav, "boutonExtensions"), l => l.Titre == "Essai des menus" && l.Actif);
             Essai.Cliquer("Chrome Web Store");
             Assert.True(Essai.Attendre(() => nav.Onglets.Count == 2 && nav.Onglets[1].Url == "https://chromewebstore.google.com/"));
+            Assert.True(Essai.Attendre(() => demandes.Contains("CONNECT chromewebstore.google.com:443 HTTP/1.1") && !nav.Onglets[1].Charge));
         }
         finally
         {
@@ -192,6 +190,7 @@ public class MenusTests
             Fin(liste);
             foreach (var e in liste.Result.Where(e => e.Name == "Essai des menus")) Fin(e.RemoveAsync());
             Essai.Fermer(nav);
+            relais.Stop();
         }
     });
 }

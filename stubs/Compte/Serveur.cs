@@ -39,8 +39,9 @@ public sealed class Serveur : IDisposable
     static void Main(string[] args)
     {
         using var s = Demarrer(int.Parse(args[0]), args.Length > 1 ? args[1] : "1.0.0", args.Length > 2 ? Path.GetFullPath(args[2]) : "", args.Length > 3 ? args[3] : null);
-        Console.WriteLine($"Serveur du compte GARVADEX sur {s.Adresse} ; Entrée pour l'arrêter.");
-        Console.ReadLine();
+        Console.WriteLine($"Serveur du compte GARVADEX sur {s.Adresse} ; Ctrl+C pour l'arrêter.");
+        // Serves until the process is ended, whatever its input.
+        Thread.Sleep(Timeout.Infinite);
     }
 
     public void Dispose() => ecoute.Close();
