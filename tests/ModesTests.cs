@@ -178,7 +178,6 @@ public class ModesTests
         finally { Essai.Fermer(nav); }
     });
 
-    /// <summary>A loopback update server: /api/navigateur/version gives the version, /paquet.zip the package.</summary>
     [Fact]
     public void UneCopieInstalleeSeMetAJourEtLaNouvelleVersionSOuvre()
     {
@@ -201,21 +200,20 @@ public class ModesTests
         File.WriteAllText(Path.Combine(xdg, "GARVADEX", "parametres.json"), new JsonObject { ["Serveur"] = serveur.Adresse }.ToJsonString());
         var exe = Path.Combine(programme, "Garvadex.exe");
         var telecharge = Path.Combine(xdg, "GARVADEX", "mise-a-jour", "paquet.zip");
-        bool Pose() => Directory.GetFiles(nouvelle, "*", SearchOption.AllDirectories).All(f =>
-            File.Exists(programme + f.Substring(nouvelle.Length)) && File.ReadAllBytes(programme + f.Substring(nouvelle.Length)).SequenceEqual(File.ReadAllBytes(f)));
+        bool Pose() => Directory.GetFiles(nouvelle, "*", SearchOption.AllDirectories).Select(f => (f, c: programme + f.Substring(nouvelle.Length)))
+            .All(x => File.Exists(x.c) && File.ReadAllBytes(x.c).SequenceEqual(File.ReadAllBytes(x.f)));
         Lancer(exe, xdg, () => Pose());
         Assert.Equal(new Version(99, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
         Assert.True(File.Exists(exe + ".ancien"));
-        // Started again, the new version clears what was moved aside and finds nothing newer.
+        // Started again, the new version clears what was moved aside and, still running 2 s later, has downloaded nothing newer.
         File.Delete(telecharge);
-        Lancer(exe, xdg, () => !Directory.GetFiles(programme, "*.ancien", SearchOption.AllDirectories).Any());
-        Thread.Sleep(2000);
+        Lancer(exe, xdg, () => !Directory.GetFiles(programme, "*.ancien", SearchOption.AllDirectories).Any(), 2000);
         Assert.False(File.Exists(telecharge));
         Assert.True(Pose());
     }
 
-    /// <summary>Starts the program at exe with its data under xdg, until fait holds (20 s at most).</summary>
-    static void Lancer(string exe, string xdg, Func<bool> fait)
+    /// <summary>Starts the program at exe with its data under xdg, until fait holds (20 s at most), then encore ms more.</summary>
+    static void Lancer(string exe, string xdg, Func<bool> fait, int encore = 0)
     {
         var infos = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
         infos.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
@@ -225,6 +223,7 @@ public class ModesTests
             var fin = DateTime.Now.AddSeconds(20);
             while (!fait() && DateTime.Now < fin) Thread.Sleep(100);
             Assert.True(fait());
+            Thread.Sleep(encore);
         }
         finally { p.Kill(); p.WaitForExit(); }
     }
