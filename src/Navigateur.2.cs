@@ -76,10 +76,10 @@ internal sealed partial class Navigateur : Form
             foreach (var id in Directory.GetDirectories(racine))
             {
                 var nom = Path.GetFileName(id);
-                // Sorting is by folder name as a string, descending. The first folder that holds a
-                // manifest.json is kept.
+                // Sorting is by folder name, descending, with each number in it compared as a number.
+                // The first folder that holds a manifest.json is kept.
                 var versions = Directory.GetDirectories(id)
-                    .OrderByDescending(d => d);
+                    .OrderByDescending(d => Regex.Replace(d, @"\d+", n => n.Value.PadLeft(10, '0')));
                 // Le répertoire « _metadata » (qualité, indexation Chrome) n'est
                 // pas une version : le plus récent, c'est le dernier numéroté.
                 var dossier = versions.FirstOrDefault(d =>

@@ -57,6 +57,7 @@ internal sealed partial class Navigateur : Form
         w.SetVirtualHostNameToFolderMapping(Hote, Path.Combine(AppContext.BaseDirectory, "accueil"), CoreWebView2HostResourceAccessKind.Deny);
         if (Reglages.GoogleGarvadex && scriptGoogle.Length > 0)
             o.ScriptGoogle = await w.AddScriptToExecuteOnDocumentCreatedAsync(ScriptGoogle());
+        if (o.Vue != v) return;
 
         w.DocumentTitleChanged += (_, _) =>
         {

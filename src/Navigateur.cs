@@ -178,9 +178,10 @@ sealed partial class Navigateur : Form
             vue.BringToFront();
             // Reading Handle makes the window handle exist before initialization starts.
             _ = vue.Handle;
-            // On failure the id is dropped, so the next click tries to create the view again.
+            // On failure the view and its id are dropped and the panel closes, so the next click
+            // tries to create the view again.
             try { await vue.EnsureCoreWebView2Async(env); }
-            catch { vuesDePanneau.Remove(id); return; }
+            catch { vuesDePanneau.Remove(id); vue.Dispose(); if (panneauOuvert == id) BasculerPanneau(null); return; }
             CoreWebView2 c = vue.CoreWebView2;
             AppliquerProfil(c);
             BrancherAjouts(null, c);
