@@ -66,8 +66,8 @@ internal sealed class BarreFavoris : Control
         var hote = u.Host;
         lock (Icones)
         {
-            if (Icones.TryGetValue(hote, out var en_cache))
-                return en_cache;
+            if (Icones.TryGetValue(hote, out var enCache))
+                return enCache;
             // The null placeholder stops later paints from starting another download. A host whose
             // download fails keeps null and is never tried again.
             Icones[hote] = null;        // marquée en cours de chargement
@@ -77,8 +77,8 @@ internal sealed class BarreFavoris : Control
             Image? image = null;
             try
             {
-                var o = await Http.GetByteArrayAsync($"{u.Scheme}://{hote}/favicon.ico");
-                using var ms = new MemoryStream(o);
+                var octets = await Http.GetByteArrayAsync($"{u.Scheme}://{hote}/favicon.ico");
+                using var ms = new MemoryStream(octets);
                 // L'icône de la taille la plus proche de 16 px ; à défaut,
                 // une image ordinaire ramenée à 16x16.
                 try
@@ -220,12 +220,12 @@ internal sealed class BarreFavoris : Control
         base.OnMouseUp(e);
         var i = Index(e.Location);
         // Menus open at the bar's bottom edge, under the clicked item or under ».
-        var que = PointToScreen(new Point(i < 0 ? suite.X : places[i].R.X, Height));
+        var ou = PointToScreen(new Point(i < 0 ? suite.X : places[i].R.X, Height));
         if (i < 0)                              // le » : le menu des débordés
         {
             // Only a left click on a visible » opens the overflow menu.
             if (suite.IsEmpty is false && suite.Contains(e.Location) && e.Button == MouseButtons.Left)
-                nav.MenuFavoris(debordes, que);
+                nav.MenuFavoris(debordes, ou);
             return;
         }
         var x = places[i].X;
@@ -233,7 +233,7 @@ internal sealed class BarreFavoris : Control
         if (e.Button == MouseButtons.Right) { nav.MenuFavori(x, PointToScreen(e.Location)); return; }
         if (EstDossier(x))
             nav.MenuFavoris((x["elements"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [],
-                que);
+                ou);
         else
             nav.OuvrirFavori(Url(x), e.Button == MouseButtons.Middle
                 || ModifierKeys.HasFlag(Keys.Control));

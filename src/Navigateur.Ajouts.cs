@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Garvadex;
 
 namespace Garvadex;
 
@@ -144,7 +143,7 @@ sealed partial class Navigateur : Form
             if (vue != null) { vue.Navigate(url); Actif.Vue.Focus(); }
         };
 
-        // le volet latéral : son poignet (tirez sur le bord) et son en-tête
+        // le volet latéral : sa poignée (tirez sur le bord) et son en-tête
         teteDePanneau.Controls.AddRange([titreDePanneau, ouvrirEnOnglet, fermerPanneau]);
         teteDePanneau.Paint += (_, e) =>
         {
@@ -152,12 +151,12 @@ sealed partial class Navigateur : Form
             e.Graphics.DrawLine(filet, 0, teteDePanneau.Height - 1, teteDePanneau.Width, teteDePanneau.Height - 1);
         };
         panneau.Controls.Add(teteDePanneau);
-        var poignet = new Panel { Dock = DockStyle.Right, Width = DA.S(this, 6), Cursor = Cursors.SizeWE, BackColor = DA.Filet };
+        var poignee = new Panel { Dock = DockStyle.Right, Width = DA.S(this, 6), Cursor = Cursors.SizeWE, BackColor = DA.Filet };
         // Holds the X offset where the left button grabbed the handle, or -1 when no drag is in
         // progress, and the panel's width at that press.
         int tirage = -1, largeurAuDepart = 0;
-        poignet.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { tirage = e.X; largeurAuDepart = panneau.Width; } };
-        poignet.MouseMove += (_, e) =>
+        poignee.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { tirage = e.X; largeurAuDepart = panneau.Width; } };
+        poignee.MouseMove += (_, e) =>
         {
             if (tirage < 0 || e.Button != MouseButtons.Left) return;
             // The width stays between 320 and the window width minus 420, both scaled. Math.Max
@@ -167,7 +166,7 @@ sealed partial class Navigateur : Form
                 DA.S(this, 320), Math.Max(DA.S(this, 320), ClientSize.Width - DA.S(this, 420)));
             panneau.Width = l; panneauLargeur = l;
         };
-        poignet.MouseUp += (_, _) =>
+        poignee.MouseUp += (_, _) =>
         {
             if (tirage < 0) return;
             tirage = -1;
@@ -175,7 +174,7 @@ sealed partial class Navigateur : Form
             Reglages.PanneauLargeur = (int)Math.Round(panneau.Width * 96d / DA.Dpi);
             Reglages.Enregistrer();
         };
-        panneau.Controls.Add(poignet);
+        panneau.Controls.Add(poignee);
         teteDePanneau.Resize += (_, _) => PlacerAjouts();
         panneau.Paint += (_, e) =>
         {

@@ -67,28 +67,28 @@ internal sealed partial class Navigateur : Form
         // Deduplication is by the extension's folder name, so the first browser returned by
         // Sources() wins.
         var vues = new HashSet<string>();
-        var instalees = new List<(string id, string nom, string dossier)>();
+        var installees = new List<(string id, string nom, string dossier)>();
         foreach (var navigateur in Sources())
         {
             var racine = Path.Combine(
                 Path.GetDirectoryName(navigateur.Fichier)!, "Extensions");
             if (!Directory.Exists(racine)) continue;
-            foreach (var id in Directory.GetDirectories(racine))
+            foreach (var dossierId in Directory.GetDirectories(racine))
             {
-                var nom = Path.GetFileName(id);
+                var id = Path.GetFileName(dossierId);
                 // Sorting is by folder name, descending, with each number in it compared as a number.
                 // The first folder that holds a manifest.json is kept.
-                var versions = Directory.GetDirectories(id)
+                var versions = Directory.GetDirectories(dossierId)
                     .OrderByDescending(d => Regex.Replace(d, @"\d+", n => n.Value.PadLeft(10, '0')));
                 // Le répertoire « _metadata » (qualité, indexation Chrome) n'est
                 // pas une version : le plus récent, c'est le dernier numéroté.
                 var dossier = versions.FirstOrDefault(d =>
                     File.Exists(Path.Combine(d, "manifest.json")));
-                if (dossier == null || !vues.Add(nom)) continue;
-                instalees.Add((nom, NomExtension(dossier), dossier));
+                if (dossier == null || !vues.Add(id)) continue;
+                installees.Add((id, NomExtension(dossier), dossier));
             }
         }
-        return instalees;
+        return installees;
     }
 
     private async Task<string> ReprendreExtensions()
@@ -170,7 +170,7 @@ internal sealed partial class Navigateur : Form
             lignes.Add(new Ligne
             {
                 Titre = "Afficher plus", Lien = true,
-                Faire = () => OuvrirInterne("https://accueil.garvadex/parametres.html#extensions"),
+                Faire = () => OuvrirInterne(PageParametres + "#extensions"),
             });
             return lignes;
         }, false);
@@ -351,7 +351,7 @@ internal sealed partial class Navigateur : Form
     private IEnumerable<Groupe> Groupes => Onglets.Select(o => o.Groupe).OfType<Groupe>().Distinct();
     private System.Drawing.Color CouleurLibre()
     {
-        var lesCouleurs = DA.Accents.Select(a => System.Drawing.ColorTranslator.FromHtml(a.Item1)).ToList();
+        var lesCouleurs = DA.Accents.Select(a => System.Drawing.ColorTranslator.FromHtml(a.hex)).ToList();
         // Colours are compared by ARGB value because Color equality also compares names. When
         // every accent is taken, the first one is reused.
         return lesCouleurs.FirstOrDefault(c => !Groupes.Any(g => g.Couleur.ToArgb() == c.ToArgb()), lesCouleurs[0]);
@@ -467,16 +467,16 @@ internal sealed partial class Navigateur : Form
                 && !ReferenceEquals(cible, dessus))
                 rang = restants.FindLastIndex(x => ReferenceEquals(x.Groupe, dessus)) + 1;
         }
-        var dessus2 = rang > 0 ? restants[rang - 1] : null;
+        var ongletDessus = rang > 0 ? restants[rang - 1] : null;
         var dessous = rang < restants.Count ? restants[rang] : null;
         // A tab belongs to a group when both neighbours share it. For example, rang 1 in [A(g),
         // B(g), C] gives g.
-        var dans = dessus2?.Groupe != null && ReferenceEquals(dessus2.Groupe, dessous?.Groupe)
-            ? dessus2.Groupe : null;
+        var dans = ongletDessus?.Groupe != null && ReferenceEquals(ongletDessus.Groupe, dessous?.Groupe)
+            ? ongletDessus.Groupe : null;
         var gr = impose
             ? (cible ?? dans)
             : (dans ?? (o.Groupe != null
-                && (ReferenceEquals(dessus2?.Groupe, o.Groupe) || ReferenceEquals(dessous?.Groupe, o.Groupe))
+                && (ReferenceEquals(ongletDessus?.Groupe, o.Groupe) || ReferenceEquals(dessous?.Groupe, o.Groupe))
                 ? o.Groupe : null));
         restants.InsertRange(rang, paire);
         // Nothing is laid out again when neither the order nor the groups changed.

@@ -170,7 +170,7 @@ internal sealed partial class Navigateur : Form
         });
         lignes.Add(new Ligne { Titre = pubsBloquees.ToString("N0", Fr), Sous = "pubs et traqueurs bloqués depuis l'ouverture", Glyphe = "\uE9D2" });
         lignes.Add(Trait);
-        lignes.Add(Lien("Afficher plus", () => OuvrirInterne("https://accueil.garvadex/parametres.html#confidentialite")));
+        lignes.Add(Lien("Afficher plus", () => OuvrirInterne(PageParametres + "#confidentialite")));
         return lignes;
     }
 
@@ -203,7 +203,7 @@ internal sealed partial class Navigateur : Form
 
         internal bool Vraie() => valeur?.GetValue<bool>() ?? false;
 
-        internal bool MemeCle((string, string, string) x) => x.Item1 == (string?)valeur;
+        internal bool MemeCle((string nom, string libelle, string adresse) x) => x.nom == (string?)valeur;
     }
 
     /// <summary>Le message d'une page qui désigne un téléchargement par son id.</summary>

@@ -389,7 +389,7 @@ internal sealed partial class Navigateur : Form
         Source? premier = Sources().FirstOrDefault();
         if (premier is not null)
             bulle.Montrer($"Tu viens de {premier.Nom.Split(" — ")[0]} ? Reprends tes favoris et connecte ton compte Google.",
-                "Voir", () => OuvrirInterne("https://accueil.garvadex/parametres.html#general"));
+                "Voir", () => OuvrirInterne(PageParametres + "#general"));
     }
 
     internal async void Recevoir(string[] adresses)
@@ -496,7 +496,7 @@ internal sealed partial class Navigateur : Form
                 Faire = () => BasculerVpn(vpnEtat == "eteint")
             },
             Trait,
-            Lien("Afficher plus", () => OuvrirInterne("https://accueil.garvadex/parametres.html#vpn"))
+            Lien("Afficher plus", () => OuvrirInterne(PageParametres + "#vpn"))
         ], true);
 
     private static string? SiteDe(string url)

@@ -349,7 +349,7 @@ internal sealed partial class Navigateur : Form
                 ["lo"] = DA.Triplet(DA.Sang),
             },
             ["accents"] = new JsonArray(DA.Accents
-                .Select(x => (JsonNode)new JsonObject { ["hex"] = x.Item1, ["nom"] = x.Item2 }).ToArray()),
+                .Select(x => (JsonNode)new JsonObject { ["hex"] = x.hex, ["nom"] = x.nom }).ToArray()),
             ["ajouts"] = EtatAjouts(),
             ["imports"] = EtatImports(),
             ["extensions"] = extensions.DeepClone(),
@@ -357,7 +357,7 @@ internal sealed partial class Navigateur : Form
             ["google"] = googleConnecte,
             ["googleAvatar"] = googleConnecte ? Reglages.GoogleAvatar : null,
             ["moteurs"] = new JsonArray(Parametres.Moteurs
-                .Select(x => (JsonNode)new JsonObject { ["id"] = x.Item1, ["nom"] = x.Item2 }).ToArray()),
+                .Select(x => (JsonNode)new JsonObject { ["id"] = x.nom, ["nom"] = x.libelle }).ToArray()),
         };
     }
 
@@ -382,7 +382,7 @@ internal sealed partial class Navigateur : Form
         switch (cle)
         {
             case "Moteur":
-                if (Parametres.Moteurs.Any(m => m.Item1 == (string)valeur))
+                if (Parametres.Moteurs.Any(m => m.nom == (string)valeur))
                     Reglages.Moteur = (string)valeur;
                 break;
             case "ReprendreSession":
@@ -536,11 +536,11 @@ internal sealed partial class Navigateur : Form
     /// de leurs processus (cinq secondes au plus), puis recrée le moteur avec le relais donné.</summary>
     private async Task Relancer(string relais)
     {
-        var av = env; env = null;
-        if (av != null)
+        var ancien = env; env = null;
+        if (ancien != null)
         {
             var ferme = new TaskCompletionSource();
-            av.BrowserProcessExited += (_, _) => ferme.TrySetResult();
+            ancien.BrowserProcessExited += (_, _) => ferme.TrySetResult();
             var sansGpu = envSansGpu; envSansGpu = null;
             var fermeSansGpu = new TaskCompletionSource();
             if (sansGpu != null)

@@ -190,7 +190,7 @@ sealed partial class Navigateur : Form
             // Keys values for plain keys equal the virtual-key codes, and the modifiers sit in the
             // high bits. For example, Ctrl+T gives 0x54 | 0x20000, the same value ProcessCmdKey
             // would see.
-            if (Raccourci((Keys)(int)(e.VirtualKey | (uint)Control.ModifierKeys)))
+            if (Raccourci((Keys)(e.VirtualKey | (uint)Control.ModifierKeys)))
                 e.Handled = true;
         };
     }
@@ -260,8 +260,8 @@ sealed partial class Navigateur : Form
     private IEnumerable<(string cle, string titre, string url, string glyphe)> Panneaux()
     {
         return Services.Concat(OutilsGarvadex
-            .Where(t => Reglages.OutilsLateraux.Contains(t.Item2))
-            .Select(t => ("outil:" + t.Item2, t.Item3, "https://garvadex.store/" + t.Item2, t.Item4)));
+            .Where(t => Reglages.OutilsLateraux.Contains(t.id))
+            .Select(t => ("outil:" + t.id, t.titre, "https://garvadex.store/" + t.id, t.glyphe)));
     }
 
     private void InitOutilsLateraux()
@@ -281,10 +281,10 @@ sealed partial class Navigateur : Form
             laterale.Controls.Remove(ancien);
             ancien.Dispose();
         }
-        foreach (var p in Panneaux().Where(p => p.Item1.StartsWith("outil:")))
+        foreach (var p in Panneaux().Where(p => p.cle.StartsWith("outil:")))
         {
-            Bouton bouton = new(p.Item4, p.Item2) { BackColor = DA.Nuit, Tag = p.Item1, Font = boutonOutilsLateraux.Font, Temoin = p.Item1 == panneauOuvert };
-            string id = p.Item1;
+            Bouton bouton = new(p.glyphe, p.titre) { BackColor = DA.Nuit, Tag = p.cle, Font = boutonOutilsLateraux.Font, Temoin = p.cle == panneauOuvert };
+            string id = p.cle;
             bouton.Click += (_, _) => BasculerPanneau(id);
             boutonsDePanneau.Add(bouton);
             laterale.Controls.Add(bouton);
@@ -298,25 +298,25 @@ sealed partial class Navigateur : Form
         Volet.Ouvrir(boutonOutilsLateraux, "Outils de la barre latérale", () =>
         {
             List<Ligne> lignes = new();
-            foreach (var groupe in OutilsGarvadex.GroupBy(f => f.Item1))
+            foreach (var groupe in OutilsGarvadex.GroupBy(f => f.rubrique))
             {
                 lignes.Add(new Ligne { Titre = groupe.Key, Rubrique = true });
                 foreach (var t in groupe)
                 {
                     lignes.Add(new Ligne
                     {
-                        Titre = t.Item3,
-                        Glyphe = t.Item4,
-                        Interrupteur = Reglages.OutilsLateraux.Contains(t.Item2),
+                        Titre = t.titre,
+                        Glyphe = t.glyphe,
+                        Interrupteur = Reglages.OutilsLateraux.Contains(t.id),
                         Faire = () =>
                         {
                             // Remove returns false when the tool was absent, so the same action
                             // both hides and shows a tool. A panel still open for a hidden tool is
                             // closed.
-                            if (!Reglages.OutilsLateraux.Remove(t.Item2))
-                                Reglages.OutilsLateraux.Add(t.Item2);
+                            if (!Reglages.OutilsLateraux.Remove(t.id))
+                                Reglages.OutilsLateraux.Add(t.id);
                             Reglages.Enregistrer();
-                            if (panneauOuvert == "outil:" + t.Item2)
+                            if (panneauOuvert == "outil:" + t.id)
                                 BasculerPanneau(null);
                             RangerOutilsLateraux();
                         }
@@ -565,7 +565,7 @@ sealed partial class Navigateur : Form
                 OuvrirInterne(PageTelechargements);
                 return true;
             case Keys.Control | Keys.Shift | Keys.Delete:
-                OuvrirInterne("https://accueil.garvadex/parametres.html#confidentialite");
+                OuvrirInterne(PageParametres + "#confidentialite");
                 return true;
             case Keys.Shift | Keys.F5:
             case Keys.Control | Keys.F5:
@@ -709,7 +709,7 @@ sealed partial class Navigateur : Form
         // then.
         if (!extensionsActives)
         {
-            bulle.Montrer("Active les extensions dans les paramètres, puis relance le navigateur.", "Paramètres", () => OuvrirInterne("https://accueil.garvadex/parametres.html#extensions"));
+            bulle.Montrer("Active les extensions dans les paramètres, puis relance le navigateur.", "Paramètres", () => OuvrirInterne(PageParametres + "#extensions"));
             return;
         }
         bulle.Montrer("Installation de l'extension…", "", null);

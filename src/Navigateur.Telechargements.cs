@@ -99,7 +99,7 @@ internal sealed partial class Navigateur : Form
 		@"^https://((www|m|music)\.)?youtube\.com/(watch\?|shorts/)|^https://youtu\.be/|^https://((www|m|vm|vt)\.)?tiktok\.com/.+",
 		RegexOptions.IgnoreCase);
 
-	private static readonly (string, string, string, string)[] OutilsGarvadex =
+	private static readonly (string rubrique, string id, string titre, string glyphe)[] OutilsGarvadex =
 	{
 		("Abonnement", "cut", "GARVADEX CUT", "\uE714"),
 		("Analyser", "bpm-tonalite", "BPM et tonalité", "\uE9D2"),
