@@ -7,7 +7,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Garvadex.Tests;
 
-/// <summary>The window's modes, pop-ups, side panels, shortcuts and updates (issue 12).</summary>
+/// <summary>The window's modes, pop-ups, side panels, shortcuts and updates.</summary>
 public class ModesTests
 {
     [Fact]
