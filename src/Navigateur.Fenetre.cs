@@ -252,10 +252,10 @@ sealed partial class Navigateur : Form
             // do the top edge, the tab strip and the column head become resize or drag zones. The
             // top resize strip exists only in the normal state.
             if ((int)m.Result != 1) return;
-            var écran = m.LParam.ToInt64();
+            var ecran = m.LParam.ToInt64();
             // Screen coordinates arrive as two signed 16-bit halves. The short casts keep them
             // negative on monitors left of or above the primary one.
-            var point = PointToClient(new Point((short)(écran & 0xFFFF), (short)((écran >> 16) & 0xFFFF)));
+            var point = PointToClient(new Point((short)(ecran & 0xFFFF), (short)((ecran >> 16) & 0xFFFF)));
             // Bord haut, barre, colonne latérale : les trois rendent la fenêtre redimensionnable et déplaçable
             if (WindowState == FormWindowState.Normal && point.Y < DA.S(this, 5))
                 m.Result = point.X < DA.S(this, 10) ? (IntPtr)13 : point.X > ClientSize.Width - DA.S(this, 10) ? (IntPtr)14 : (IntPtr)12;

@@ -275,7 +275,7 @@ internal sealed partial class Navigateur : Form
             .Where(f => !deja.Contains(Cle(f.Url))).ToList();
         // Nothing new to add leaves the settings untouched.
         if (aAjouter.Count == 0) return 0;
-        JsonArray enfants = new([.. aAjouter.Select(f => (JsonNode)new JsonObject
+        JsonArray enfants = new([.. aAjouter.Select(f => new JsonObject
         {
             ["type"] = "site",
             ["nom"] = f.Nom.Length > 40 ? f.Nom[..40] : f.Nom,
@@ -308,7 +308,7 @@ internal sealed partial class Navigateur : Form
         return aAjouter.Count;
     }
 
-    private JsonArray EtatImports() => new(Sources().Select(s => (JsonNode)new JsonObject
+    private JsonArray EtatImports() => new(Sources().Select(s => new JsonObject
     {
         ["id"] = s.Id,
         ["nom"] = s.Nom

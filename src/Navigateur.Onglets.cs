@@ -349,7 +349,7 @@ internal sealed partial class Navigateur : Form
                 ["lo"] = DA.Triplet(DA.Sang),
             },
             ["accents"] = new JsonArray(DA.Accents
-                .Select(x => (JsonNode)new JsonObject { ["hex"] = x.hex, ["nom"] = x.nom }).ToArray()),
+                .Select(x => new JsonObject { ["hex"] = x.hex, ["nom"] = x.nom }).ToArray()),
             ["ajouts"] = EtatAjouts(),
             ["imports"] = EtatImports(),
             ["extensions"] = extensions.DeepClone(),
@@ -357,7 +357,7 @@ internal sealed partial class Navigateur : Form
             ["google"] = googleConnecte,
             ["googleAvatar"] = googleConnecte ? Reglages.GoogleAvatar : null,
             ["moteurs"] = new JsonArray(Parametres.Moteurs
-                .Select(x => (JsonNode)new JsonObject { ["id"] = x.nom, ["nom"] = x.libelle }).ToArray()),
+                .Select(x => new JsonObject { ["id"] = x.nom, ["nom"] = x.libelle }).ToArray()),
         };
     }
 

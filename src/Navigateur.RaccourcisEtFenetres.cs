@@ -284,8 +284,7 @@ sealed partial class Navigateur : Form
         foreach (var p in Panneaux().Where(p => p.cle.StartsWith("outil:")))
         {
             Bouton bouton = new(p.glyphe, p.titre) { BackColor = DA.Nuit, Tag = p.cle, Font = boutonOutilsLateraux.Font, Temoin = p.cle == panneauOuvert };
-            string id = p.cle;
-            bouton.Click += (_, _) => BasculerPanneau(id);
+            bouton.Click += (_, _) => BasculerPanneau(p.cle);
             boutonsDePanneau.Add(bouton);
             laterale.Controls.Add(bouton);
         }

@@ -63,8 +63,8 @@ sealed partial class Navigateur : Form
                     if (trouve == null)
                     {
                         string nom = p.ProcessName;
-                        foreach ((string q, string des, bool exact) in Daws)
-                            if (exact ? nom.Equals(q, StringComparison.OrdinalIgnoreCase) : nom.StartsWith(q, StringComparison.OrdinalIgnoreCase)) { trouve = des; break; }
+                        foreach ((string processus, string logiciel, bool exact) in Daws)
+                            if (exact ? nom.Equals(processus, StringComparison.OrdinalIgnoreCase) : nom.StartsWith(processus, StringComparison.OrdinalIgnoreCase)) { trouve = logiciel; break; }
                     }
 
         // The mode is updated only when the detected DAW changes, so the notice appears once per
@@ -422,7 +422,7 @@ sealed partial class Navigateur : Form
     private async Task MajExtensions()
     {
         IReadOnlyList<CoreWebView2BrowserExtension> liste = await ListeExtensions();
-        extensions = new(liste.Select(e => (JsonNode)new JsonObject { ["id"] = e.Id, ["nom"] = e.Name, ["active"] = e.IsEnabled }).ToArray());
+        extensions = new(liste.Select(e => new JsonObject { ["id"] = e.Id, ["nom"] = e.Name, ["active"] = e.IsEnabled }).ToArray());
         boutonExtensions.Visible = extensionsActives && !Prive;
         Disposer();
     }
