@@ -43,7 +43,7 @@ internal sealed class Bandeau : Control
         int haut = DA.S(this, 6), h = Height - haut, b = DA.S(this, 46), ecart = DA.S(this, 4), x = DA.S(this, 8);
         var vus = new HashSet<Groupe>();
         var pastilles = nav.Onglets.Select(o => o.Groupe).OfType<Groupe>().Distinct()
-            .ToDictionary(g => g, g => Math.Min(DA.S(this, 160), TextRenderer.MeasureText(NomDe(g), Font).Width + DA.S(this, 20)));
+            .ToDictionary(g => g, g => Math.Min(DA.S(this, 160), TextRenderer.MeasureText(Navigateur.NomDe(g), Font).Width + DA.S(this, 20)));
         int n = nav.Onglets.Count(o => o.Groupe is not { Replie: true });
         int w = Math.Min(DA.S(this, 220), Math.Max(0, Width - 3 * b - DA.S(this, 52) - x - pastilles.Values.Sum(p => p + ecart)) / Math.Max(1, n));
         foreach (var o in nav.Onglets)
@@ -111,8 +111,6 @@ internal sealed class Bandeau : Control
     }
 
     // ---- Partagé avec la colonne ----
-
-    internal static string NomDe(Groupe gr) => gr.Nom.Length > 0 ? gr.Nom : "Groupe sans nom";
 
     /// <summary>Ce qui est sous le point : un onglet, un groupe, un glyphe, ou null sur le vide.</summary>
     internal static object? Sous(List<(object Quoi, Rectangle R)> places, Point p) => places.FirstOrDefault(x => x.R.Contains(p)).Quoi;
@@ -189,10 +187,10 @@ internal sealed class Bandeau : Control
                     g.FillPath(b, p);
                 if (vertical)
                 {
-                    TextRenderer.DrawText(g, NomDe(gr), c.Font, new Rectangle(r.X + 3 * m, r.Y, r.Width - 6 * m, r.Height), gr.Couleur, Texte);
+                    TextRenderer.DrawText(g, Navigateur.NomDe(gr), c.Font, new Rectangle(r.X + 3 * m, r.Y, r.Width - 6 * m, r.Height), gr.Couleur, Texte);
                     TextRenderer.DrawText(g, gr.Replie ? "\uE76C" : "\uE70D", icones, new Rectangle(r.Right - 3 * m, r.Y, 2 * m, r.Height), DA.Cendre, Centre);
                 }
-                else TextRenderer.DrawText(g, NomDe(gr), c.Font, Rectangle.Inflate(r, -DA.S(c, 6), 0), DA.Nuit, Centre | TextFormatFlags.EndEllipsis);
+                else TextRenderer.DrawText(g, Navigateur.NomDe(gr), c.Font, Rectangle.Inflate(r, -DA.S(c, 6), 0), DA.Nuit, Centre | TextFormatFlags.EndEllipsis);
             }
             else if (quoi is string glyphe)
             {

@@ -61,7 +61,7 @@ internal sealed partial class Navigateur : Form
         return b;
     }
 
-    private static string NomDe(Groupe gr) => gr.Nom.Length > 0 ? gr.Nom : "Groupe sans nom";
+    internal static string NomDe(Groupe gr) => gr.Nom.Length > 0 ? gr.Nom : "Groupe sans nom";
 
     // Le menu d'un onglet : épinglage, groupes, écran divisé et fermeture.
     internal void MenuOnglet(Onglet o, Point ecran)
